@@ -1,0 +1,12 @@
+using Xamarin.Forms;
+
+namespace LTest
+{
+    /// <summary>
+    /// This visual has no members. It only gives a distinct IVisual type to select by.
+    /// </summary>
+    public class LCButtonVisual : IVisual
+    {
+        public LCButtonVisual() { }
+    }
+}

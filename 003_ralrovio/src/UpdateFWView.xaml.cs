@@ -1,0 +1,12 @@
+using Xamarin.Forms;
+using Xamarin.Forms.Xaml;
+
+namespace ralrovio
+{
+	public partial class UpdateFWView : ContentView
+	{
+		public UpdateFWView()
+		{
+		}
+	}
+}
