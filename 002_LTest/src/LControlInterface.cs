@@ -32,6 +32,8 @@ namespace LTest
     AspectFit = 0,     // 가로세로 비율 그대로, 컨트롤 영역안에 이미지가 꽉차도록    
     AspectFill,        // 이미지 비율 고려하지 않고 꽉차게
     Fill, // 가로세로 비율을 무시하고 그림의 좌측상단 1/3에서 가운데를 구하여 가로 또는 세로에서 클리핑 해서 컨트롤에 꽉차게
+    None,              // the frame at its own size, centred
+    Uniform = AspectFit,
   }
 
   public enum StrokeCap
@@ -45,6 +47,7 @@ namespace LTest
   {
     LiyedDown = 0,
     Standing,
+    Down = LiyedDown,
   }
 
   // http://www.fantom-xp.com/tools/roundedcorners.php
@@ -56,6 +59,9 @@ namespace LTest
     CircleBoth,
     CircleLeft,
     CircleRight,
+    All = CornerValue,
+    Round = CircleBoth,
+    Rounded = HalfHeightCorner,
   }
 
   public enum MultistateShapeType
@@ -91,6 +97,8 @@ namespace LTest
   {
     Square = 0,
     Circle,
+    Switch = Circle,
+    CheckBox = Square,
   }
 
 
@@ -109,6 +117,8 @@ namespace LTest
     UpOutside,
     UpInside,
     LongPress,
+    UPINSIDE = UpInside,
+    TouchEnded = UpInside,
   }
 
   public enum GaugeEvent
@@ -116,13 +126,20 @@ namespace LTest
     Down = 0,
     UpOutside,
     UpInside,
+    LongPress,
+    Drag,
     Cancelled = 9,
+    GAUGE_PRESS = Down,
+    GAUGE_RELEASE = UpInside,
+    GAUGE_LONGPRESS = LongPress,
+    GAUGE_DRAG = Drag,
   }
 
   public enum LCheckType
   {
     Fill = 0,
     Check,
+    Circle,
   }
 
   public enum GestureEvent
