@@ -17,7 +17,13 @@ namespace BLE
         /// <summary>
         /// Dual mode. ble and classic supported 
         /// </summary>
-        Dual
+        Dual,
+        // Names the app uses for the same versions
+        BLE = LowEnergy,
+        BTv4 = LowEnergy,
+        ClassicBT = Classic,
+        BTv2 = Classic,
+        CryptoBLE = Classic
     }
 
     /// <summary>
@@ -121,7 +127,8 @@ namespace BLE
         /// <summary>
         /// Device state is unknown. This is usually the initial state.
         /// </summary>
-        Unknown
+        Unknown,
+        Enabled = On
     }
 
     /// <summary>
@@ -140,6 +147,8 @@ namespace BLE
         /// <summary>
         /// Unknown
         /// </summary>
-        Unknown
+        Unknown,
+        Enabled = On,
+        Disabled = Off
     }
 }

@@ -1,5 +1,8 @@
 using Xamarin.Forms;
 
+// The app's XAML names this visual LowerCaseBtnVisual.
+[assembly: Visual("LowerCaseBtnVisual", typeof(LTest.LCButtonVisual))]
+
 namespace LTest
 {
     /// <summary>

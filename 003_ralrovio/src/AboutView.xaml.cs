@@ -1,5 +1,4 @@
 using System;
-using System.CodeDom.Compiler;
 using System.Collections.Generic;
 using System.IO;
 using System.IO.Compression;
@@ -10,7 +9,6 @@ using ralrovio.Utils;
 
 namespace ralrovio
 {
-    [XamlFilePath("About/AboutView.xaml")]
     public partial class AboutView : ContentView
     {
         public AboutVM ViewModel

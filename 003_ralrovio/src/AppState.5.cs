@@ -7,7 +7,6 @@ using System.Security.Cryptography;
 using System.IO;
 using System.Text;
 using System.Linq;
-using System.Net.Mail;
 using System.Reflection;
 using System.Threading;
 using System.Threading.Tasks;
@@ -433,7 +432,7 @@ namespace ralrovio
 		 * Returns ErrorCode.Success and the default password if no password is found
 		 * Returns ErrorCode.NullObject if ConnectedDevice is null
 		 */
-        public (ErrorCode, ushort) GetConnectedDevicePassword()
+        public (ErrorCode ret, ushort password) GetConnectedDevicePassword()
         {
             (ErrorCode, ushort) ret = (ErrorCode.Unknown, 0);
             if (ConnectedDevice == null || ConnectedDevice.Name == null || ConnectedDevice.MAC == null) {

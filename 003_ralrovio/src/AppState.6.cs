@@ -9,7 +9,6 @@ using System.Timers;
 using LTest;
 using ralrovio.Interfaces;
 using ralrovio.Utils;
-using ralrovio.Utils.CRC;
 using Xamarin.Essentials;
 using Xamarin.Forms;
 

@@ -13,7 +13,6 @@ using ralrovio.Utils;
 using System.Globalization;
 using System.Dynamic;
 using System.Linq;
-using Sharpnado.Shadows;
 using static ralrovio.LDeviceInfo;
 using Timer = System.Timers.Timer;
 
@@ -67,7 +66,7 @@ namespace ralrovio
         private Timer connectTimer = null;
         public BLEState bleState = BLEState.Undefined;
         ManualResetEvent DataReceivedEvent = null;
-        List<(BLECharacteristic, byte[])> ReceivedDatas = null;
+        List<(BLECharacteristic charact, byte[] data)> ReceivedDatas = null;
         /// <summary>
         /// This value is in milliseconds.
         /// </summary>

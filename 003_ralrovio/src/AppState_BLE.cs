@@ -4,7 +4,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using BLE;
 using ralrovio.Utils;
-using ralrovio.Views;
 using Xamarin.Forms;
 
 namespace ralrovio
@@ -164,7 +163,7 @@ namespace ralrovio
 
         }
 
-        private async Task<ErrorCode> BLE_RequestCharacteristicData0_WDualB(byte idx, CancellationToken ct = default)
+        private async Task<ErrorCode> BLE_RequestCharacteristicData0_WDualB(byte idx = 0, CancellationToken ct = default)
         {
             if (ConnectedDevice == null)
             {
@@ -240,7 +239,7 @@ namespace ralrovio
         }
 
 
-        private async Task<ErrorCode> BLE_RequestCharacteristicData1_WDualB(byte idx, CancellationToken ct = default, bool bWriteIdx = true)
+        private async Task<ErrorCode> BLE_RequestCharacteristicData1_WDualB(byte idx = 0, CancellationToken ct = default, bool bWriteIdx = true)
         {
 
             LOGUtils.Log(TAG, "BLE_RequestCharacteristic7", AppDef.VerbD, AppDef.LogBLE_CharData1);
@@ -547,7 +546,7 @@ namespace ralrovio
 
         //SPB20
 
-        private async Task<ErrorCode> BLE_RequestCharacteristicData0_SPB20(uint idx, CancellationToken ct = default, bool bWriteIdx = true)
+        private async Task<ErrorCode> BLE_RequestCharacteristicData0_SPB20(uint idx = 0, CancellationToken ct = default, bool bWriteIdx = true)
         {
             LOGUtils.Log(TAG, "BLE_RequestCharacteristicData0_SPB20", AppDef.VerbD, AppDef.LogBLE_CharData0);
 
@@ -619,7 +618,7 @@ namespace ralrovio
             return retcod;
         }
 
-        private async Task<ErrorCode> BLE_RequestCharacteristicData1_SPB20(uint idx, CancellationToken ct = default)
+        private async Task<ErrorCode> BLE_RequestCharacteristicData1_SPB20(uint idx = 0, CancellationToken ct = default)
         {
             LOGUtils.Log(TAG, "BLE_RequestCharacteristicData1_SPB20 " + idx.ToString(), AppDef.VerbD, AppDef.LogBLE_CharData1);
 

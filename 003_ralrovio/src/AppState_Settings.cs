@@ -3,7 +3,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using Xamarin.Forms;
 using ralrovio.Utils;
-using static ralrovio.Errors;
 
 namespace ralrovio
 {
@@ -625,7 +624,7 @@ namespace ralrovio
 
         #region Exit settings
         // Called when exiting
-        public ErrorCode ExitSettingsView(bool backToPrevView)
+        public ErrorCode ExitSettingsView(bool backToPrevView = true)
         {
             // Leaving the page cancels any running save. The save's own completion may still post
             // a page change afterward.
@@ -806,7 +805,7 @@ namespace ralrovio
             {
                 return;
             }
-            selectorVM.ItemTemplate = new DataTemplate(typeof(StatisticalSelectorViewCell));
+            selectorVM.ItemTemplate = new DataTemplate(typeof(SettingsSelectorViewCell));
             selectorVM.OutBackgroundColor = Color.FromHex("#40000000");
             selectorVM.FloatingBackgroundColor = Color.FromHex("#FFFFFF");
             selectorVM.ShowContent(title, to_show, selected, onSelected_Action, onSelectionCancelled_Action, x, y, w, h);

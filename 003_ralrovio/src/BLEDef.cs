@@ -1,6 +1,4 @@
-using Com.Sharpnado.Shadows;
 using LTest;
-using Plugin.BLE;
 using System.Runtime.CompilerServices;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;

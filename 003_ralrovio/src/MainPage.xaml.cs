@@ -118,7 +118,7 @@ namespace ralrovio
                 OnLogSaveOnly,
                 Messages.LOGSaveAndSend,
                 OnLogSaveAndSend,
-                userClosable:false
+                bAutoHide:false
             );
         }
 

@@ -1,5 +1,4 @@
 using LTest;
-using Plugin.BLE.Abstractions.Contracts;
 using System.Windows.Input;
 using Xamarin.Forms;
 

@@ -1,5 +1,4 @@
 using System;
-using ralrovio.DB;
 using BLE;
 using ralrovio.Utils;
 using Xamarin.Forms;

@@ -3,7 +3,6 @@ using System.Collections.ObjectModel;
 using System.Timers;
 using System.Windows.Input;
 using LTest;
-using Sharpnado.Shadows;
 using ralrovio.Utils;
 using Xamarin.Forms;
 

@@ -1,6 +1,5 @@
 using System.Timers;
 using LTest;
-using ralrovio.Resx;
 using ralrovio.Utils;
 using Xamarin.Essentials;
 using Xamarin.Forms;

@@ -19,6 +19,7 @@ namespace ralrovio
         public RealtimeView(RealtimeVM vm)
         {
             InitializeComponent();
+            LV_values.ItemTemplate = new RealtimeTemplateSelector { ImgLblValTemplate = ValueItemTemplate, MultistatesTemplate = MultistatesItemTemplate };
             ViewModel = vm;
         }
 

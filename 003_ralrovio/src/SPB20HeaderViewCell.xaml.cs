@@ -14,4 +14,11 @@ namespace ralrovio
             InitializeComponent();
         }
     }
+
+    /// <summary>
+    /// The WDualB group header: the same thin separator row.
+    /// </summary>
+    public class WDualBHeaderViewCell : SPB20HeaderViewCell
+    {
+    }
 }

@@ -7,7 +7,6 @@ namespace ralrovio
 
 	using LTest;
 
-	[XamlFilePath("Settings/SettingsView.xaml")]
 	public partial class SettingsView : ContentView
 	{
 		SettingVM selSetting = null;

@@ -4,7 +4,6 @@ using System.Collections.Generic;
 using Xamarin.Essentials;
 using Xamarin.Forms;
 
-using Sharpnado.Shadows;
 
 namespace ralrovio
 {

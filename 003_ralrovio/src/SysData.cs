@@ -33,7 +33,12 @@ namespace ralrovio
         WDualB = 0x00,
         WDualB_E = 0x01,
         SPB20 = 0x02,
-        SPB_LS = 0x03
+        SPB_LS = 0x03,
+
+        // Earlier names of WDualB
+        WPower = WDualB,
+        WDualC = WDualB,
+        PELSALIA = WDualB
     }
 
     /// <summary>
@@ -90,6 +95,7 @@ namespace ralrovio
         BLEInvalidDataLen = 0x88,
         BLEWrongConversion = 0x89,
         BLEInvalidPassphrase = 0x8A,
+        BLECharactInitError = 0x8B,
 
         // Operations
         CancelledByUser = 0xA0,
@@ -114,6 +120,15 @@ namespace ralrovio
         Connecting = 4,
         Connected = 5,
         Disconnecting = 6,
+        DiconnectRequested = 7,
         Undefined = 0xFF
+    }
+
+    /// <summary>
+    /// Values of a two-state flag field read as an int (a battery's selection bit).
+    /// </summary>
+    public static class TriStateProperty
+    {
+        public const int Off = 0;
     }
 }

@@ -19,7 +19,7 @@ namespace ralrovio.Utils
         /// Messages below the verbosity threshold, or with bLog false, are dropped; the LOG record
         /// is still built and colored either way.
         /// </summary>
-        public static void Log(string _TAG, string _msg, int _magnitude, bool bLog = true)
+        public static void Log(string _TAG, string _msg, int _magnitude = 0, bool bLog = true)
         {
             LOG log = new LOG { Time = DateTime.Now.ToString("MM/dd/yyyy hh:mm:ss.fff"), TAG = _TAG, Msg = _msg, Magnitude = _magnitude };
 
