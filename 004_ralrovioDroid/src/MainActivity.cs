@@ -10,7 +10,6 @@ using Android.Runtime;
 using Android.Views;
 using System;
 using Xamarin.Forms;
-using Android.Provider;
 using Android.Widget;
 
 namespace ralrovio.Droid
@@ -42,6 +41,7 @@ namespace ralrovio.Droid
             Xamarin.Essentials.Platform.Init(this, savedInstanceState);
             Xamarin.Forms.Forms.SetFlags("Brush_Experimental");
             Xamarin.Forms.Forms.Init(this, savedInstanceState);
+            DependencyService.RegisterSingleton<BLE.IBLEManager>(new BLE.Droid.BLEManager());
 
             //Global value for scaling (602)
             var metrics = new Android.Util.DisplayMetrics();

@@ -7,7 +7,7 @@ using Android.Graphics;
 using Android.Graphics.Drawables;
 using Android.Runtime;
 
-[assembly: ExportRenderer(typeof(Entry), typeof(Droid_LCEntryRenderer))]
+[assembly: ExportRenderer(typeof(Xamarin.Forms.Entry), typeof(Droid_LCEntryRenderer))]
 namespace LTest.Droid
 {
   public class Droid_LCEntryRenderer : EntryRenderer
@@ -20,7 +20,7 @@ namespace LTest.Droid
     /// The native control is only styled when it exists; base.OnElementChanged must run first to
     /// create it.
     /// </summary>
-    protected override void OnElementChanged(ElementChangedEventArgs<Entry> e)
+    protected override void OnElementChanged(ElementChangedEventArgs<Xamarin.Forms.Entry> e)
     {
       base.OnElementChanged(e);
 
