@@ -1,0 +1,46 @@
+using System;
+using System.Linq;
+using LTest;
+using Xamarin.Forms;
+using Xunit;
+
+namespace ralrovio.Tests
+{
+    /// <summary>What a person does on the screen, handed to the views as their renderers would.</summary>
+    static class Views
+    {
+        /// <summary>The first element below root (itself included) of type T that fits.</summary>
+        public static T Find<T>(Element root, Func<T, bool> fits = null) where T : Element
+        {
+            if (root is T t && (fits == null || fits(t)))
+                return t;
+            foreach (var child in root.LogicalChildren)
+            {
+                var found = Find(child, fits);
+                if (found != null)
+                    return found;
+            }
+            return null;
+        }
+
+        /// <summary>Whether the element and all its parents are visible.</summary>
+        public static bool Shown(VisualElement view)
+        {
+            for (Element e = view; e != null; e = e.Parent)
+                if (e is VisualElement v && !v.IsVisible)
+                    return false;
+            return true;
+        }
+
+        /// <summary>A tap on a shown, drawn control: touch down, then release inside.</summary>
+        public static void Tap(GestureView view)
+        {
+            Assert.True(Shown(view), "the control is not shown");
+            var middle = new Point(view.Width / 2, view.Height / 2);
+            view.OnGesture(GestureEvent.Down, middle);
+            view.OnGesture(GestureEvent.UpInside, middle);
+        }
+
+        public static MultiState MultiState(Element root, string imageKey) => Find<MultiState>(root, m => m.ImageKey == imageKey);
+    }
+}
