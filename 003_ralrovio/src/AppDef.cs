@@ -100,6 +100,10 @@ namespace ralrovio
         public static long STATISTICAL_DATA_EXPIREDTIME = 5 * 60 * 1000;
         public static int  STATISTICAL_DATA_MAX_PERIOD_WLAMP = 30;
 
-        public static String SecretKey = "YOUR_SECRET_KEY";
+        /// <summary>
+        /// Key of the devices file (DES, which takes 8 bytes: the 15 of the old placeholder made
+        /// every save throw).
+        /// </summary>
+        public static String SecretKey = "RalroV10";
     }
 }

@@ -250,8 +250,8 @@ namespace ralrovio
                 pelsalia_characteristics = null;
                 BluetoothVersion bleversion = BluetoothVersion.BLE;
                 bool bClassicBT = false;
-                // An unknown device type gets the same eight-entry table as WDualB_E.
-                if (device.DeviceType == PELSALIADeviceType.Unknown || device.DeviceType == PELSALIADeviceType.WDualB_E)
+                // WDualB, WDualB_E and an unknown device type share the eight-entry table.
+                if (device.DeviceType == PELSALIADeviceType.Unknown || device.DeviceType == PELSALIADeviceType.WDualB || device.DeviceType == PELSALIADeviceType.WDualB_E)
                 {
                     // Index positions matter: IDX at 0 and CONF0..CONF2 at 1..3 are shared by both
                     // BLE models, while the data, data-index and password entries sit at different

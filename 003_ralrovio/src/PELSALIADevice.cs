@@ -996,12 +996,9 @@ namespace ralrovio
                         i++;
                         ushort TBat = BLEConverter.SwapAndGetUInt16(charact_data, i);
                         i += 2;
+                        // Bytes 15-16 end the 17-byte frame.
                         ushort RESERVED_POINT0_16 = BLEConverter.SwapAndGetUInt16(charact_data, i);
                         i += 2;
-                        byte RESERVED_POINT0_18_LSB = Convert.ToByte(charact_data[i]);
-                        i++;
-                        byte RESERVED_POINT0_18_MSB = Convert.ToByte(charact_data[i]);
-                        i++;
 
                         ErrorCode err = ErrorCode.Success;
 

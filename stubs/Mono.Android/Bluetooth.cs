@@ -113,7 +113,7 @@ namespace Android.Bluetooth
         bool SetState(State state)
         {
             State = state;
-            Task.Run(() => Android.App.Application.Context.SendBroadcast(new Intent(ActionStateChanged).PutExtra(ExtraState, (int)state)));
+            Binder.Run(() => Android.App.Application.Context.SendBroadcast(new Intent(ActionStateChanged).PutExtra(ExtraState, (int)state)));
             return true;
         }
 
@@ -123,7 +123,7 @@ namespace Android.Bluetooth
             if (!IsEnabled)
                 return false;
             var cts = discovery = new CancellationTokenSource();
-            Task.Run(async () =>
+            Binder.Run(async () =>
             {
                 foreach (var device in Nearby.Where(d => d.Type == BluetoothDeviceType.Classic))
                 {
@@ -169,7 +169,7 @@ namespace Android.Bluetooth
             if (Simulated.BondState != Bond.None)
                 return false;
             Simulated.BondState = Bond.Bonding;
-            Task.Run(async () =>
+            Binder.Run(async () =>
             {
                 Broadcast(Bond.Bonding);
                 await Task.Delay(100);
@@ -278,7 +278,7 @@ namespace Android.Bluetooth
 
         void Answer(Action action)
         {
-            Task.Run(() =>
+            Binder.Run(() =>
             {
                 Thread.Sleep(2);
                 lock (order)
@@ -363,6 +363,31 @@ namespace Android.Bluetooth
             });
             return true;
         }
+    }
+
+    /// <summary>
+    /// Android's binder threads: a callback runs on a worker thread, and an exception it throws
+    /// ends the app, here by being thrown again on the main thread.
+    /// </summary>
+    static class Binder
+    {
+        internal static void Run(Action action)
+        {
+            Task.Run(() =>
+            {
+                try
+                {
+                    action();
+                }
+                catch (Exception e)
+                {
+                    var info = System.Runtime.ExceptionServices.ExceptionDispatchInfo.Capture(e);
+                    OS.Looper.MainLooper.Post(info.Throw);
+                }
+            });
+        }
+
+        internal static void Run(Func<Task> action) => Run(() => action().GetAwaiter().GetResult());
     }
 
     interface IDataAvailable
@@ -592,7 +617,7 @@ namespace Android.Bluetooth.LE
         public void StartScan(IList<ScanFilter> filters, ScanSettings settings, ScanCallback callback)
         {
             var cts = scan = new CancellationTokenSource();
-            Task.Run(async () =>
+            Binder.Run(async () =>
             {
                 foreach (var device in adapter.Nearby.Where(d => d.Type == BluetoothDeviceType.Le))
                 {

@@ -26,6 +26,8 @@ namespace ralrovio.Tests
                     Directory.Delete(Path.Combine(DataHome, folder), true);
             Directory.CreateDirectory(DataHome);
             File.Delete(Path.Combine(DataHome, "xamarin.essentials.preferences"));
+            // APP_LOG=1 shows the app's log, as the start command does.
+            AppDef.DEBUG = Environment.GetEnvironmentVariable("APP_LOG") == "1";
             host.Start(Path.Combine(AppContext.BaseDirectory, "Data", devicesFile));
         }
 
