@@ -172,14 +172,17 @@ namespace Android.App
                 receivers.Add((receiver, filter));
         }
 
-        /// <summary>Delivers an intent to the receivers registered for its action.</summary>
+        /// <summary>Delivers an intent, on the main thread, to the receivers of its action.</summary>
         public void SendBroadcast(Intent intent)
         {
             List<BroadcastReceiver> targets;
             lock (receivers)
                 targets = receivers.Where(r => r.filter.Action == intent.Action).Select(r => r.receiver).ToList();
-            foreach (var receiver in targets)
-                receiver.OnReceive(this, intent);
+            Looper.MainLooper.Post(() =>
+            {
+                foreach (var receiver in targets)
+                    receiver.OnReceive(this, intent);
+            });
         }
     }
 

@@ -113,7 +113,7 @@ namespace Android.Bluetooth
         bool SetState(State state)
         {
             State = state;
-            Binder.Run(() => Android.App.Application.Context.SendBroadcast(new Intent(ActionStateChanged).PutExtra(ExtraState, (int)state)));
+            Android.App.Application.Context.SendBroadcast(new Intent(ActionStateChanged).PutExtra(ExtraState, (int)state));
             return true;
         }
 
@@ -123,16 +123,13 @@ namespace Android.Bluetooth
             if (!IsEnabled)
                 return false;
             var cts = discovery = new CancellationTokenSource();
-            Binder.Run(async () =>
-            {
-                foreach (var device in Nearby.Where(d => d.Type == BluetoothDeviceType.Classic))
+            int delay = 0;
+            foreach (var device in Nearby.Where(d => d.Type == BluetoothDeviceType.Classic))
+                OS.Looper.MainLooper.PostDelayed(() =>
                 {
-                    await Task.Delay(200);
-                    if (cts.IsCancellationRequested)
-                        return;
-                    Android.App.Application.Context.SendBroadcast(new Intent(BluetoothDevice.ActionFound).PutExtra(BluetoothDevice.ExtraDevice, new BluetoothDevice(device)));
-                }
-            });
+                    if (!cts.IsCancellationRequested && device.InRange)
+                        Android.App.Application.Context.SendBroadcast(new Intent(BluetoothDevice.ActionFound).PutExtra(BluetoothDevice.ExtraDevice, new BluetoothDevice(device)));
+                }, delay += 200);
             return true;
         }
 
@@ -169,13 +166,12 @@ namespace Android.Bluetooth
             if (Simulated.BondState != Bond.None)
                 return false;
             Simulated.BondState = Bond.Bonding;
-            Binder.Run(async () =>
+            Broadcast(Bond.Bonding);
+            OS.Looper.MainLooper.PostDelayed(() =>
             {
-                Broadcast(Bond.Bonding);
-                await Task.Delay(100);
                 Simulated.BondState = Bond.Bonded;
                 Broadcast(Bond.Bonded);
-            });
+            }, 100);
             return true;
         }
 
@@ -266,7 +262,6 @@ namespace Android.Bluetooth
     {
         readonly SimulatedDevice device;
         readonly BluetoothGattCallback callback;
-        readonly object order = new object();
         List<BluetoothGattService> services;
         internal bool Connected;
 
@@ -276,19 +271,12 @@ namespace Android.Bluetooth
             this.callback = callback;
         }
 
-        void Answer(Action action)
-        {
-            Binder.Run(() =>
-            {
-                Thread.Sleep(2);
-                lock (order)
-                    action();
-            });
-        }
+        void Answer(Action action) => Binder.Run(action);
 
+        /// <summary>A link takes a few tens of milliseconds to come up.</summary>
         internal void Connect()
         {
-            Answer(() =>
+            Binder.Run(() =>
             {
                 if (!device.InRange || !Bluetooth.BluetoothAdapter.DefaultAdapter.IsEnabled)
                 {
@@ -298,7 +286,7 @@ namespace Android.Bluetooth
                 Connected = true;
                 device.Attach(this);
                 callback.OnConnectionStateChange(this, GattStatus.Success, ProfileState.Connected);
-            });
+            }, 30);
         }
 
         /// <summary>Ends the link; the callback tells of it only when the link was up.</summary>
@@ -366,14 +354,17 @@ namespace Android.Bluetooth
     }
 
     /// <summary>
-    /// Android's binder threads: a callback runs on a worker thread, and an exception it throws
-    /// ends the app, here by being thrown again on the main thread.
+    /// Android's binder thread for GATT callbacks: they run one at a time, in order, on a
+    /// background thread, and an exception one throws ends the app, here by being thrown again on
+    /// the main thread.
     /// </summary>
     static class Binder
     {
-        internal static void Run(Action action)
+        static readonly OS.Looper looper = OS.Looper.StartThread("binder");
+
+        internal static void Run(Action action, long delayMillis = 2)
         {
-            Task.Run(() =>
+            looper.PostDelayed(() =>
             {
                 try
                 {
@@ -384,10 +375,8 @@ namespace Android.Bluetooth
                     var info = System.Runtime.ExceptionServices.ExceptionDispatchInfo.Capture(e);
                     OS.Looper.MainLooper.Post(info.Throw);
                 }
-            });
+            }, delayMillis);
         }
-
-        internal static void Run(Func<Task> action) => Run(() => action().GetAwaiter().GetResult());
     }
 
     interface IDataAvailable
@@ -617,20 +606,16 @@ namespace Android.Bluetooth.LE
         public void StartScan(IList<ScanFilter> filters, ScanSettings settings, ScanCallback callback)
         {
             var cts = scan = new CancellationTokenSource();
-            Binder.Run(async () =>
-            {
-                foreach (var device in adapter.Nearby.Where(d => d.Type == BluetoothDeviceType.Le))
+            int delay = 0;
+            foreach (var device in adapter.Nearby.Where(d => d.Type == BluetoothDeviceType.Le))
+                OS.Looper.MainLooper.PostDelayed(() =>
                 {
-                    await Task.Delay(100);
-                    if (cts.IsCancellationRequested)
+                    if (cts.IsCancellationRequested || !device.InRange)
                         return;
-                    if (!device.InRange)
-                        continue;
                     if (filters != null && filters.Count > 0 && !filters.Any(f => f.ServiceUuid == null || device.Advertises(f.ServiceUuid)))
-                        continue;
+                        return;
                     callback.OnScanResult(ScanCallbackType.AllMatches, new ScanResult { Device = new BluetoothDevice(device), ScanRecord = new ScanRecord { DeviceName = device.Name } });
-                }
-            });
+                }, delay += 100);
         }
 
         public void StopScan(ScanCallback callback)

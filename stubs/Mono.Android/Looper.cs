@@ -46,12 +46,23 @@ namespace Android.OS
             }
         }
 
-        /// <summary>Runs the queue until Quit.</summary>
-        public static void Loop()
+        /// <summary>Runs the main queue until Quit.</summary>
+        public static void Loop() => mainLooper.LoopForever();
+
+        void LoopForever()
         {
-            while (mainLooper.RunOne(Timeout.Infinite))
+            while (RunOne(Timeout.Infinite))
             {
             }
+        }
+
+        /// <summary>A looper of its own background thread (a HandlerThread).</summary>
+        internal static Looper StartThread(string name)
+        {
+            var looper = new Looper(null);
+            looper.Thread = new Thread(looper.LoopForever) { IsBackground = true, Name = name };
+            looper.Thread.Start();
+            return looper;
         }
 
         public void Quit()

@@ -12,7 +12,9 @@ namespace ralrovio.Tests
             var vm = app.State.discoveryVM;
             app.RunUntil(() => vm.Devices.Any(d => d.Name.EndsWith(name)));
             var device = vm.Devices.First(d => d.Name.EndsWith(name));
-            Views.Find<CollectionView>(app.State.discoveryView).SelectedItem = device;
+            var tiles = Views.Find<CollectionView>(app.State.discoveryView);
+            Assert.True(Views.Shown(tiles));
+            tiles.SelectedItem = device;
             return device;
         }
 
@@ -37,6 +39,19 @@ namespace ralrovio.Tests
                 Assert.True(app.State.menuVM.IsRealtimeItem_Enabled);
                 Assert.True(app.State.menuVM.IsSettingsItem_Enabled);
                 Assert.True(app.State.menuVM.IsStatisticalItem_Enabled);
+            }
+        }
+    
+        [Fact]
+        public void SpbLsTileBondsReadsTheLoggerAndShowsRealtime()
+        {
+            using (var app = new AppHost())
+            {
+                Connect(app, "SPB-LS");
+
+                Assert.Equal(Android.Bluetooth.Bond.Bonded, Android.Bluetooth.BluetoothAdapter.DefaultAdapter.GetSimulatedDevice("00:80:E1:26:00:04").BondState);
+                Assert.True(app.State.menuVM.IsRealtimeItem_Enabled);
+                Assert.False(app.State.menuVM.IsStatisticalItem_Enabled);
             }
         }
     }

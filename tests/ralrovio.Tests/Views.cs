@@ -41,6 +41,32 @@ namespace ralrovio.Tests
             view.OnGesture(GestureEvent.UpInside, middle);
         }
 
+        /// <summary>A press of the shown button with that text.</summary>
+        public static void Press(Element root, string text)
+        {
+            var button = Find<Button>(root, b => b.Text == text && Shown(b));
+            Assert.NotNull(button);
+            button.SendClicked();
+        }
+
+        /// <summary>
+        /// A tap on the shown, enabled view whose tap recognizer has that command parameter.
+        /// </summary>
+        public static void TapItem(Element root, string parameter)
+        {
+            var view = Find<View>(root, v => v.GestureRecognizers.OfType<TapGestureRecognizer>().Any(t => (t.CommandParameter as string) == parameter));
+            Assert.True(view != null && Shown(view) && view.IsEnabled, "the item cannot be tapped");
+            var tap = view.GestureRecognizers.OfType<TapGestureRecognizer>().First();
+            tap.Command.Execute(tap.CommandParameter);
+        }
+
+        /// <summary>Opens the menu from the top bar and taps its item (0 devices .. 4 about).</summary>
+        public static void Menu(AppState state, int item)
+        {
+            Tap(MultiState(state.mainPage, "menu_open.png"));
+            TapItem(Find<MenuView>(state.mainPage), item.ToString());
+        }
+
         public static MultiState MultiState(Element root, string imageKey) => Find<MultiState>(root, m => m.ImageKey == imageKey);
     }
 }

@@ -422,11 +422,11 @@ namespace BLE.Droid
                             state = BTState.Connected;
                             // start read/write thread
                             bt_classic_thread = new BTClassicThread(socket, this);
+                            // Ready before the read thread starts: its loop runs only while the
+                            // state is Ready, and Write_BT needs Ready too.
+                            state = BTState.Ready;
                             bt_classic_thread.Start();
                             this.BLEDevice.IsConnected = true;
-                            // The state goes from Connected to Ready once the read thread is
-                            // running, because Write_BT needs Ready.
-                            state = BTState.Ready;
                             logger("Ready for work.");
                             // Notify back
                             Device.BeginInvokeOnMainThread(() =>

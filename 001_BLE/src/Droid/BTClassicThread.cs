@@ -4,6 +4,8 @@ using Java.IO;
 using Java.Lang;
 using System;
 using Stream = System.IO.Stream;
+// The socket streams throw .NET's IOException, not Java's.
+using IOException = System.IO.IOException;
 
 namespace BLE.Droid
 {

@@ -1,0 +1,43 @@
+using Android.Bluetooth;
+using Xunit;
+
+namespace ralrovio.Tests
+{
+    public class LinkTests
+    {
+        [Fact]
+        public void DisconnectFromTheTopBarReturnsToDiscoveryWithNoMessage()
+        {
+            using (var app = new AppHost())
+            {
+                ConnectTests.Connect(app, "WDualB-E");
+
+                Views.Menu(app.State, 0);
+                Views.Press(app.State.mainPage, "Disconnect");
+
+                app.RunUntil(() => app.State.ConnectedDevice == null);
+                app.Run(300);
+                Assert.Equal(PageCode.Discovery, app.State.currentView);
+                Assert.False(app.State.messageView.IsVisible);
+                Assert.False(app.State.menuVM.IsRealtimeItem_Enabled);
+            }
+        }
+
+        [Theory]
+        [InlineData("12345", "00:80:E1:26:00:03")]
+        [InlineData("SPB-LS", "00:80:E1:26:00:04")]
+        public void ALinkTheDeviceDropsShowsDeviceDisconnected(string name, string address)
+        {
+            using (var app = new AppHost())
+            {
+                ConnectTests.Connect(app, name);
+
+                BluetoothAdapter.DefaultAdapter.GetSimulatedDevice(address).DropLink();
+
+                app.RunUntil(() => app.State.messageView.IsVisible);
+                Assert.Equal(Messages.DeviceDisconnected, app.State.messageView.MessageText);
+                Assert.Equal(PageCode.Discovery, app.State.currentView);
+            }
+        }
+    }
+}
