@@ -97,6 +97,27 @@ namespace Android.Bluetooth
                 return chars.TryGetValue(id.Length == 4 ? Uuid(id) : id.ToLowerInvariant(), out var v) ? v.ToArray() : null;
         }
 
+        /// <summary>Host hook: the device's own change of a characteristic (one of its counters, say).</summary>
+        public void SetCharacteristic(string id, byte[] value)
+        {
+            lock (this)
+                chars[Uuid(id)] = value.ToArray();
+        }
+
+        /// <summary>Host hook: the device records new values as record n (0: the live one).</summary>
+        public void SetRecord(int n, byte[] record0, byte[] record1)
+        {
+            lock (this)
+            {
+                while (data0.Count <= n)
+                    data0.Add(new byte[17]);
+                while (data1.Count <= n)
+                    data1.Add(new byte[17]);
+                data0[n] = record0.ToArray();
+                data1[n] = record1.ToArray();
+            }
+        }
+
         /// <summary>Host hook: record n as the device would answer it (DATA0, DATA1).</summary>
         public (byte[] data0, byte[] data1) GetRecord(int n)
         {
@@ -223,8 +244,9 @@ namespace Android.Bluetooth
 
         /// <summary>
         /// CONF2's command bits act on the live record (index 0): the WDualB's battery choice (@15,
-        /// word bit 8) shows in DATA0's FlagService1; the SPB20's test mode (@16 bit 1), lamp level
-        /// (bits 2-4) and AUX (bit 5) show in DATA1's Flag0 (bits 7, 12-14 and 9).
+        /// word bit 8: battery 2) sets which battery the panel charges, DATA0's FlagService1 bit 10
+        /// (battery 1) or 11 (battery 2); the SPB20's test mode (@16 bit 1), lamp level (bits 2-4)
+        /// and AUX (bit 5) show in DATA1's Flag0 (bits 7, 12-14 and 9).
         /// </summary>
         void ApplyCommands(byte[] conf2)
         {
@@ -246,7 +268,7 @@ namespace Android.Bluetooth
                 while (data0.Count == 0)
                     data0.Add(new byte[17]);
                 var r = data0[0];
-                r[15] = (byte)((r[15] & ~1) | (conf2[15] & 1));
+                r[15] = (byte)((r[15] & ~0x0C) | ((conf2[15] & 1) != 0 ? 0x08 : 0x04));
             }
         }
 
