@@ -27,10 +27,17 @@ namespace Android.OS
 
         public static Looper MainLooper => mainLooper;
 
-        /// <summary>Makes the calling thread the main thread, with an empty queue.</summary>
+        /// <summary>
+        /// Makes the calling thread the main thread. A host that runs the app again in the same
+        /// process hands the new main thread the queue as it stands, as Xamarin.Forms' own
+        /// pending work (layout passes) lives on across runs.
+        /// </summary>
         public static void PrepareMainLooper()
         {
-            mainLooper = new Looper(Thread.CurrentThread);
+            if (mainLooper == null)
+                mainLooper = new Looper(Thread.CurrentThread);
+            else
+                mainLooper.Thread = Thread.CurrentThread;
         }
 
         public bool IsCurrentThread => Thread == Thread.CurrentThread;
