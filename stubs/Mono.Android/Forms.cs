@@ -40,6 +40,7 @@ namespace Xamarin.Forms
             // the visuals find what they declare.
             LoadReferences(activity.GetType().Assembly);
             Device.PlatformServices = new Platform.Android.AndroidPlatformServices();
+            ExpressionSearch.Default = new Platform.Android.AndroidExpressionSearch();
             Device.Info = new Platform.Android.AndroidDeviceInfo();
             Device.SetIdiom(TargetIdiom.Tablet);
             DependencyService.Register<ISystemResourcesProvider, Platform.Android.SystemResourcesProvider>();
@@ -61,6 +62,35 @@ namespace Xamarin.Forms
 
 namespace Xamarin.Forms.Platform.Android
 {
+    /// <summary>
+    /// Finds the objects of a type that an expression reads, as RelativeLayout's constraints need:
+    /// the values of the constants and captured variables it reaches.
+    /// </summary>
+    class AndroidExpressionSearch : System.Linq.Expressions.ExpressionVisitor, IExpressionSearch
+    {
+        readonly System.Collections.Generic.List<object> results = new System.Collections.Generic.List<object>();
+        Type targetType;
+
+        public System.Collections.Generic.List<T> FindObjects<T>(System.Linq.Expressions.Expression expression) where T : class
+        {
+            results.Clear();
+            targetType = typeof(T);
+            Visit(expression);
+            return results.OfType<T>().ToList();
+        }
+
+        protected override System.Linq.Expressions.Expression VisitMember(System.Linq.Expressions.MemberExpression node)
+        {
+            if (node.Expression is System.Linq.Expressions.ConstantExpression constant && constant.Value != null)
+            {
+                object value = node.Member is FieldInfo field ? field.GetValue(constant.Value) : ((PropertyInfo)node.Member).GetValue(constant.Value);
+                if (value != null && targetType.IsInstanceOfType(value))
+                    results.Add(value);
+            }
+            return base.VisitMember(node);
+        }
+    }
+
     class SystemResourcesProvider : ISystemResourcesProvider
     {
         public IResourceDictionary GetSystemResources() => new ResourceDictionary();
