@@ -624,7 +624,7 @@ namespace ralrovio
 
         #region Exit settings
         // Called when exiting
-        public ErrorCode ExitSettingsView(bool backToPrevView = true)
+        public ErrorCode ExitSettingsView(bool backToPrevView)
         {
             // Leaving the page cancels any running save. The save's own completion may still post
             // a page change afterward.

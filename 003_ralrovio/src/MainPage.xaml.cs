@@ -102,7 +102,8 @@ namespace ralrovio
 
         public void BTN_settings_cancel_clicked(object sender, EventArgs e)
         {
-            AppState.State.ExitSettingsView();
+            // Back to the previous page as Save does; leaving Settings runs ExitSettingsView.
+            AppState.State.ShowView(AppState.State.previousView == PageCode.Unknown ? PageCode.Realtime : AppState.State.previousView, false);
         }
 
         public void BTN_log_clicked(object sender, EventArgs e)

@@ -1839,10 +1839,11 @@ namespace ralrovio
                         //reset counters
                         FlagBits flagBits = new FlagBits();
                         if (this.LE_SettData != null && this.LE_SettData.reset_counters) { flagBits.bit0 = 1; }
-                        // The flag word is written low byte first into offsets 15 and 16; only
-                        // bit0 is ever set here, meaning a counter reset was requested.
-                        charact_data[cnt] = (byte) ((flagBits.bytes >> 0) & 0xFF);
-                        charact_data[cnt+1] = (byte)((flagBits.bytes >> 8) & 0xFF);
+                        // The flag word goes to offsets 15 and 16 big-endian, as the battery choice
+                        // writes it; only bit0 is ever set here, meaning a counter reset was
+                        // requested.
+                        err = ralrovio.Utils.BLEConverter.GetSwappedBytesFromInt16(ref charact_data, cnt, flagBits.bytes);
+                        if (err != ErrorCode.Success) { return err; }
                     }
 
                     err = ErrorCode.Success;

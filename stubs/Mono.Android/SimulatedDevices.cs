@@ -31,7 +31,8 @@ namespace Android.Bluetooth
         public string Address { get; private set; }
         /// <summary>WDualB, WDualB-E, SPB20 or SPB-LS.</summary>
         public string Kind { get; private set; }
-        public ushort Pin { get; private set; }
+        /// <summary>The PIN (a host may change it, as another tablet would).</summary>
+        public ushort Pin { get; set; }
         public bool InRange { get; set; } = true;
         public Bond BondState { get; internal set; } = Bond.None;
         public byte[] Logger { get; private set; }
@@ -245,7 +246,7 @@ namespace Android.Bluetooth
         /// <summary>
         /// CONF2's command bits act on the live record (index 0): the WDualB's battery choice (@15,
         /// word bit 8: battery 2) sets which battery the panel charges, DATA0's FlagService1 bit 10
-        /// (battery 1) or 11 (battery 2); the SPB20's test mode (@16 bit 1), lamp level (bits 2-4)
+        /// (battery 1) or 11 (battery 2), and bit 0 resets its counters; the SPB20's test mode (@16 bit 1), lamp level (bits 2-4)
         /// and AUX (bit 5) show in DATA1's Flag0 (bits 7, 12-14 and 9).
         /// </summary>
         void ApplyCommands(byte[] conf2)
@@ -269,6 +270,10 @@ namespace Android.Bluetooth
                     data0.Add(new byte[17]);
                 var r = data0[0];
                 r[15] = (byte)((r[15] & ~0x0C) | ((conf2[15] & 1) != 0 ? 0x08 : 0x04));
+                // Flag bit 0 (@16) resets the counters: over load, over temperature, over voltage
+                // and the hour counter.
+                if ((conf2[16] & 1) != 0)
+                    Array.Clear(conf2, 1, 8);
             }
         }
 

@@ -108,11 +108,8 @@ namespace ralrovio.Tests
 
                 var period = Views.Find<StackLayout>(app.State.statisticalView, s => s.StyleId == "STK_period");
                 period.GestureRecognizers.OfType<TapGestureRecognizer>().First().SendTapped(period);
-                app.RunUntil(() => Views.Find<ListView>(app.State.selectorView) != null);
-                var list = Views.Find<ListView>(app.State.selectorView);
-                var today = app.State.selectorVM.ItemList.First();
-                Assert.Equal(0, today.Id);
-                list.NotifyRowTapped(0, list.TemplatedItems[0]);
+                Assert.Equal(0, app.State.selectorVM.ItemList.First().Id);
+                Views.Choose(app, 0);
                 app.RunUntil(() => app.State.GetStatCurrPeriod() == 0 && !vm.WVIsVisible, 60);
             }
         }

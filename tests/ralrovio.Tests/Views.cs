@@ -67,6 +67,37 @@ namespace ralrovio.Tests
             TapItem(Find<MenuView>(state.mainPage), item.ToString());
         }
 
+        /// <summary>The cell that a list's renderer makes for an item (its group's, when grouped).</summary>
+        public static Cell CellOf(ListView list, object item)
+        {
+            if (!list.IsGroupingEnabled)
+                return Enumerable.Range(0, list.TemplatedItems.Count).Select(i => list.TemplatedItems[i]).First(c => c.BindingContext == item);
+            for (int g = 0; g < list.TemplatedItems.Count; g++)
+            {
+                var group = ((ITemplatedItemsList<Cell>)list.TemplatedItems).GetGroup(g);
+                for (int i = 0; i < group.Count; i++)
+                    if (group[i].BindingContext == item)
+                        return group[i];
+            }
+            return null;
+        }
+
+        /// <summary>A tap on a cell's view, which its tap recognizer hands on.</summary>
+        public static void TapCell(Cell cell)
+        {
+            var view = ((ViewCell)cell).View;
+            var tap = Find<View>(view, v => v.GestureRecognizers.OfType<TapGestureRecognizer>().Any());
+            tap.GestureRecognizers.OfType<TapGestureRecognizer>().First().SendTapped(tap);
+        }
+
+        /// <summary>Picks an item of the floating selector once it shows.</summary>
+        public static void Choose(AppHost app, int index)
+        {
+            app.RunUntil(() => Find<ListView>(app.State.selectorView) != null && Shown(app.State.selectorView));
+            var list = Find<ListView>(app.State.selectorView);
+            list.NotifyRowTapped(index, list.TemplatedItems[index]);
+        }
+
         public static MultiState MultiState(Element root, string imageKey) => Find<MultiState>(root, m => m.ImageKey == imageKey);
     }
 }

@@ -1,0 +1,171 @@
+using System.Linq;
+using Android.Bluetooth;
+using Xamarin.Forms;
+using Xunit;
+
+namespace ralrovio.Tests
+{
+    public class SettingsTests
+    {
+        static SimulatedDevice Device(string address) => BluetoothAdapter.DefaultAdapter.GetSimulatedDevice(address);
+
+        static ListView OpenSettings(AppHost app)
+        {
+            Views.Menu(app.State, 3);
+            app.RunUntil(() => app.State.currentView == PageCode.Settings && app.State.settingsVM.Groups?.Count > 0);
+            return Views.Find<ListView>(app.State.settingsView);
+        }
+
+        static T Setting<T>(AppHost app, string title) where T : SettingVM =>
+            app.State.settingsVM.Groups.SelectMany(g => g).OfType<T>().First(s => s.Title == title);
+
+        [Fact]
+        public void ADropDownChoiceIsSavedToTheDeviceAndReadBack()
+        {
+            using (var app = new AppHost())
+            {
+                ConnectTests.Connect(app, "WDualB");
+                var device = Device("00:80:E1:26:00:01");
+                var list = OpenSettings(app);
+                var row = Setting<DropDownSettingVM>(app, SettingsFactory.BATTERY1_VNIGHT);
+                Assert.Equal(1, row.SelItem.Id);
+
+                Views.TapCell(Views.CellOf(list, row));
+                Views.Choose(app, 3);
+                Assert.Equal(3, row.SelItem.Id);
+
+                Views.Press(app.State.mainPage, "Save");
+                app.RunUntil(() => app.State.currentView == PageCode.Realtime && !app.State.waitingView.IsVisible, 30);
+                Assert.Equal(3, device.GetCharacteristic("0102")[10]);
+                Assert.Equal(3, ((WDualBData)app.State.ConnectedDevice.Data).Setup_Vnight);
+            }
+        }
+    
+        static void SaveAndWait(AppHost app)
+        {
+            Views.Press(app.State.mainPage, "Save");
+            app.RunUntil(() => app.State.currentView != PageCode.Settings && !app.State.waitingView.IsVisible, 60);
+        }
+
+        [Fact]
+        public void ANewPinAndResetCountersAreSavedAndTheNewPinLogsInNextTime()
+        {
+            using (var app = new AppHost())
+            {
+                ConnectTests.Connect(app, "WDualB-E");
+                var device = Device("00:80:E1:26:00:02");
+                var list = OpenSettings(app);
+
+                var pin = Setting<TextFieldSettingVM>(app, SettingsFactory.OTHERS_PASSWORD);
+                var entry = Views.Find<Entry>(((ViewCell)Views.CellOf(list, pin)).View);
+                entry.Text = "5678";
+                entry.SendCompleted();
+                var reset = Setting<SwitchSettingVM>(app, SettingsFactory.OTHERS_RESETCNT);
+                Views.Find<Switch>(((ViewCell)Views.CellOf(list, reset)).View).IsToggled = true;
+
+                SaveAndWait(app);
+                Assert.Equal(5678, device.Pin);
+                Assert.Equal(new byte[8], device.GetCharacteristic("0104").Skip(1).Take(8).ToArray());
+
+                Views.Menu(app.State, 0);
+                Views.Press(app.State.mainPage, "Disconnect");
+                app.RunUntil(() => app.State.ConnectedDevice == null);
+                app.Run(300);
+                ConnectTests.Connect(app, "WDualB-E");
+                Assert.False(app.State.discoveryVM.IsPasswordMessageVisible);
+            }
+        }
+
+        [Fact]
+        public void CancelLeavesWithoutWriting()
+        {
+            using (var app = new AppHost())
+            {
+                ConnectTests.Connect(app, "WDualB");
+                var device = Device("00:80:E1:26:00:01");
+                var before = device.GetCharacteristic("0102");
+                var list = OpenSettings(app);
+                Views.TapCell(Views.CellOf(list, Setting<DropDownSettingVM>(app, SettingsFactory.BATTERY1_VNIGHT)));
+                Views.Choose(app, 3);
+
+                Views.Press(app.State.mainPage, "Cancel");
+
+                app.RunUntil(() => app.State.currentView == PageCode.Realtime);
+                app.Run(500);
+                Assert.Equal(before, device.GetCharacteristic("0102"));
+            }
+        }
+
+        [Fact]
+        public void ARejectedPinChangeShowsAnErrorAndWritesNothingElse()
+        {
+            using (var app = new AppHost())
+            {
+                ConnectTests.Connect(app, "WDualB");
+                var device = Device("00:80:E1:26:00:01");
+                device.Pin = 1111;      // changed from another tablet meanwhile
+                var before = device.GetCharacteristic("0102");
+                var list = OpenSettings(app);
+                Views.TapCell(Views.CellOf(list, Setting<DropDownSettingVM>(app, SettingsFactory.BATTERY1_VNIGHT)));
+                Views.Choose(app, 3);
+                var pin = Setting<TextFieldSettingVM>(app, SettingsFactory.OTHERS_PASSWORD);
+                var entry = Views.Find<Entry>(((ViewCell)Views.CellOf(list, pin)).View);
+                entry.Text = "5678";
+                entry.SendCompleted();
+
+                Views.Press(app.State.mainPage, "Save");
+                app.RunUntil(() => app.State.messageView.IsVisible, 60);
+                Assert.Equal(1111, device.Pin);
+                Assert.Equal(before, device.GetCharacteristic("0102"));
+            }
+        }
+
+        [Fact]
+        public void SpbLsTogglesLightHoursAndSelfManagementAreSentAsTriplets()
+        {
+            using (var app = new AppHost())
+            {
+                ConnectTests.Connect(app, "SPB-LS");
+                var device = Device("00:80:E1:26:00:04");
+                var before = device.Logger.ToArray();
+                var list = OpenSettings(app);
+
+                var hours = app.State.settingsVM.Groups.SelectMany(g => g).OfType<LightHoursSettingVM>().First();
+                var view = ((ViewCell)Views.CellOf(list, hours)).View;
+                var hour9 = Views.Find<LTest.MultistateShape>(view, m => m.RefId == 8);
+                hour9.OnGesture(LTest.GestureEvent.UpInside, Point.Zero);
+                var selfManagement = Views.Find<LTest.LSwitch>(view);
+                selfManagement.OnGesture(LTest.GestureEvent.UpInside, Point.Zero);
+
+                SaveAndWait(app);
+                // Hour 9 is in the low bytes of the program (@12) and of the reduced power (@38);
+                // self management is bit 7 of Setup1 (@4).
+                Assert.True(before[12] != device.Logger[12] || before[38] != device.Logger[38]);
+                Assert.NotEqual(before[4] & 0x80, device.Logger[4] & 0x80);
+                var data = (SPBLSData)app.State.ConnectedDevice.Data;
+                Assert.Equal((device.Logger[12], device.Logger[38]), (data.ProgramL.val, data.RidottaL.val));
+            }
+        }
+
+        [Fact]
+        public void Spb20UserProfileHoursAreSavedToTheProfileCharacteristic()
+        {
+            using (var app = new AppHost())
+            {
+                ConnectTests.Connect(app, "12345");
+                var device = Device("00:80:E1:26:00:03");
+                var list = OpenSettings(app);
+
+                Views.TapCell(Views.CellOf(list, app.State.settingsVM.Groups.SelectMany(g => g).OfType<UserProfileSettingVM>().First()));
+                app.RunUntil(() => Views.Shown(app.State.userProfileView));
+                var h1 = Views.Find<LTest.FullSlider>(app.State.userProfileView, s => s.StyleId == "SLD_h1");
+                app.RunUntil(() => h1.Height > 0);
+                h1.OnGesture(LTest.GestureEvent.UpInside, new Point(h1.Width / 2, h1.Height * 4 / 7));   // level 3
+                Assert.Equal(3f, app.State.settingsVM.H1);
+
+                SaveAndWait(app);
+                Assert.Equal(3, device.GetCharacteristic("0105")[8] & 7);
+            }
+        }
+    }
+}
