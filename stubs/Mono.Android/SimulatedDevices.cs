@@ -217,7 +217,8 @@ namespace Android.Bluetooth
                 }
                 else if (uuid == Uuid("0104") && value.Length == 17)
                 {
-                    reboot = IsSPB20 && value[1] == 0x11 && value[2] == 0x10 && value[3] == 0x0F;
+                    // `11 10 0F ..`: the SPB20 restarts into its boot loader and drops the link.
+                    reboot = IsSPB20 && value[0] == 0x11 && value[1] == 0x10 && value[2] == 0x0F;
                     ApplyCommands(value);
                 }
                 chars[uuid] = value.ToArray();
