@@ -1,12 +1,11 @@
 // Stand-in for Android's Bluetooth (Android.Bluetooth, Android.Bluetooth.LE): one adapter, on, whose
-// nearby devices are simulated charge controllers (SimulatedDevices.cs). Callbacks and broadcasts
-// come from other threads, as Android's binder threads deliver them.
+// nearby devices are simulated charge controllers (SimulatedDevices.cs). As on Android, GATT
+// callbacks come in order on a binder thread; broadcasts and scan results on the main thread.
 using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Threading;
-using System.Threading.Tasks;
 using Android.Content;
 using Java.Util;
 

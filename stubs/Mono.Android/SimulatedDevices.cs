@@ -224,7 +224,7 @@ namespace Android.Bluetooth
                 chars[uuid] = value.ToArray();
             }
             if (reboot)
-                System.Threading.Tasks.Task.Delay(300).ContinueWith(t => DropLink());
+                Binder.Run(DropLink, 300);
             return true;
         }
 

@@ -1,7 +1,6 @@
 using System.IO;
 using System.IO.Compression;
 using System.Linq;
-using Android.Bluetooth;
 using Xamarin.Forms;
 using Xunit;
 
@@ -15,7 +14,7 @@ namespace ralrovio.Tests
             using (var app = new AppHost())
             {
                 ConnectTests.Connect(app, "12345");
-                var device = BluetoothAdapter.DefaultAdapter.GetSimulatedDevice("00:80:E1:26:00:03");
+                var device = AppHost.Device("00:80:E1:26:00:03");
                 Views.Menu(app.State, 4);
                 var vm = app.State.aboutVM;
                 Assert.True(vm.IsFWVersionVisible && vm.IsHWVersionVisible && vm.IsBLVersionVisible);

@@ -35,6 +35,9 @@ namespace ralrovio.Tests
 
         public AppState State => AppState.State;
 
+        /// <summary>The simulated device of that address, nearby in this run.</summary>
+        public static Android.Bluetooth.SimulatedDevice Device(string address) => Android.Bluetooth.BluetoothAdapter.DefaultAdapter.GetSimulatedDevice(address);
+
         /// <summary>Runs the main thread until the condition holds; fails the test after the timeout.</summary>
         public void RunUntil(Func<bool> condition, int seconds = 15)
         {

@@ -49,7 +49,7 @@ namespace ralrovio.Tests
             {
                 Connect(app, "SPB-LS");
 
-                Assert.Equal(Android.Bluetooth.Bond.Bonded, Android.Bluetooth.BluetoothAdapter.DefaultAdapter.GetSimulatedDevice("00:80:E1:26:00:04").BondState);
+                Assert.Equal(Android.Bluetooth.Bond.Bonded, AppHost.Device("00:80:E1:26:00:04").BondState);
                 Assert.True(app.State.menuVM.IsRealtimeItem_Enabled);
                 Assert.False(app.State.menuVM.IsStatisticalItem_Enabled);
             }

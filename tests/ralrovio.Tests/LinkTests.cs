@@ -1,4 +1,3 @@
-using Android.Bluetooth;
 using Xunit;
 
 namespace ralrovio.Tests
@@ -32,7 +31,7 @@ namespace ralrovio.Tests
             {
                 ConnectTests.Connect(app, name);
 
-                BluetoothAdapter.DefaultAdapter.GetSimulatedDevice(address).DropLink();
+                AppHost.Device(address).DropLink();
 
                 app.RunUntil(() => app.State.messageView.IsVisible);
                 Assert.Equal(Messages.DeviceDisconnected, app.State.messageView.MessageText);

@@ -70,7 +70,7 @@ namespace ralrovio.Tests
                 Views.Press(app.State.loginView, "Reset Password");
 
                 app.RunUntil(() => app.State.messageView.IsVisible);
-                Assert.Equal(4321, Android.Bluetooth.BluetoothAdapter.DefaultAdapter.GetSimulatedDevice("00:80:E1:26:00:03").Pin);
+                Assert.Equal(4321, AppHost.Device("00:80:E1:26:00:03").Pin);
             }
         }
     }

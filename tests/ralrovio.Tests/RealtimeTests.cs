@@ -1,6 +1,5 @@
 using System;
 using System.Linq;
-using Android.Bluetooth;
 using LTest;
 using Xamarin.Forms;
 using Xunit;
@@ -9,8 +8,6 @@ namespace ralrovio.Tests
 {
     public class RealtimeTests
     {
-        static SimulatedDevice Device(string address) => BluetoothAdapter.DefaultAdapter.GetSimulatedDevice(address);
-
         static byte[] Bytes(string hex) => Convert.FromHexString(hex);
 
         [Theory]
@@ -23,7 +20,7 @@ namespace ralrovio.Tests
             using (var app = new AppHost())
             {
                 ConnectTests.Connect(app, name);
-                var device = Device(address);
+                var device = AppHost.Device(address);
 
                 // The battery now stands at 13.20 V (WDualB 0.02 V, SPB20 0.01 V, SPB-LS 0.08 V a step).
                 if (device.Kind == "SPB-LS")
@@ -49,7 +46,7 @@ namespace ralrovio.Tests
             {
                 ConnectTests.Connect(app, "WDualB");
                 var vm = app.State.realtimeVM;
-                var device = Device("00:80:E1:26:00:01");
+                var device = AppHost.Device("00:80:E1:26:00:01");
                 app.RunUntil(() => vm.IsBattery2Visible && vm.IsBattery2_Ok);
 
                 Assert.True(vm.IsProdToBatt1ProgressVisible);
@@ -79,7 +76,7 @@ namespace ralrovio.Tests
             {
                 ConnectTests.Connect(app, "12345");
                 var vm = app.State.realtimeVM;
-                var device = Device("00:80:E1:26:00:03");
+                var device = AppHost.Device("00:80:E1:26:00:03");
 
                 LongPress(app, Views.Find<Gauge>(app.State.realtimeView, g => g.RefId == 1), 3500);
                 app.RunUntil(() => vm.IsTestModeViewVisible);
@@ -110,7 +107,7 @@ namespace ralrovio.Tests
             {
                 ConnectTests.Connect(app, "12345");
                 var vm = app.State.realtimeVM;
-                var device = Device("00:80:E1:26:00:03");
+                var device = AppHost.Device("00:80:E1:26:00:03");
                 Assert.Equal(0, vm.OverTempWarnigVM.CurrState);
 
                 var (d0, d1) = device.GetRecord(0);

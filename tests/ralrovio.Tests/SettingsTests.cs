@@ -1,5 +1,4 @@
 using System.Linq;
-using Android.Bluetooth;
 using Xamarin.Forms;
 using Xunit;
 
@@ -7,8 +6,6 @@ namespace ralrovio.Tests
 {
     public class SettingsTests
     {
-        static SimulatedDevice Device(string address) => BluetoothAdapter.DefaultAdapter.GetSimulatedDevice(address);
-
         static ListView OpenSettings(AppHost app)
         {
             Views.Menu(app.State, 3);
@@ -25,7 +22,7 @@ namespace ralrovio.Tests
             using (var app = new AppHost())
             {
                 ConnectTests.Connect(app, "WDualB");
-                var device = Device("00:80:E1:26:00:01");
+                var device = AppHost.Device("00:80:E1:26:00:01");
                 var list = OpenSettings(app);
                 var row = Setting<DropDownSettingVM>(app, SettingsFactory.BATTERY1_VNIGHT);
                 Assert.Equal(1, row.SelItem.Id);
@@ -53,7 +50,7 @@ namespace ralrovio.Tests
             using (var app = new AppHost())
             {
                 ConnectTests.Connect(app, "WDualB-E");
-                var device = Device("00:80:E1:26:00:02");
+                var device = AppHost.Device("00:80:E1:26:00:02");
                 var list = OpenSettings(app);
 
                 var pin = Setting<TextFieldSettingVM>(app, SettingsFactory.OTHERS_PASSWORD);
@@ -82,7 +79,7 @@ namespace ralrovio.Tests
             using (var app = new AppHost())
             {
                 ConnectTests.Connect(app, "WDualB");
-                var device = Device("00:80:E1:26:00:01");
+                var device = AppHost.Device("00:80:E1:26:00:01");
                 var before = device.GetCharacteristic("0102");
                 var list = OpenSettings(app);
                 Views.TapCell(Views.CellOf(list, Setting<DropDownSettingVM>(app, SettingsFactory.BATTERY1_VNIGHT)));
@@ -102,7 +99,7 @@ namespace ralrovio.Tests
             using (var app = new AppHost())
             {
                 ConnectTests.Connect(app, "WDualB");
-                var device = Device("00:80:E1:26:00:01");
+                var device = AppHost.Device("00:80:E1:26:00:01");
                 device.Pin = 1111;      // changed from another tablet meanwhile
                 var before = device.GetCharacteristic("0102");
                 var list = OpenSettings(app);
@@ -126,7 +123,7 @@ namespace ralrovio.Tests
             using (var app = new AppHost())
             {
                 ConnectTests.Connect(app, "SPB-LS");
-                var device = Device("00:80:E1:26:00:04");
+                var device = AppHost.Device("00:80:E1:26:00:04");
                 var before = device.Logger.ToArray();
                 var list = OpenSettings(app);
 
@@ -153,7 +150,7 @@ namespace ralrovio.Tests
             using (var app = new AppHost())
             {
                 ConnectTests.Connect(app, "12345");
-                var device = Device("00:80:E1:26:00:03");
+                var device = AppHost.Device("00:80:E1:26:00:03");
                 var list = OpenSettings(app);
 
                 Views.TapCell(Views.CellOf(list, app.State.settingsVM.Groups.SelectMany(g => g).OfType<UserProfileSettingVM>().First()));

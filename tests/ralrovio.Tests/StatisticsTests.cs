@@ -1,7 +1,6 @@
 using System;
 using System.IO;
 using System.Linq;
-using Android.Bluetooth;
 using LTest;
 using Xamarin.Forms;
 using Xunit;
@@ -10,8 +9,6 @@ namespace ralrovio.Tests
 {
     public class StatisticsTests
     {
-        static SimulatedDevice Device(string address) => BluetoothAdapter.DefaultAdapter.GetSimulatedDevice(address);
-
         static void OpenStatistics(AppHost app)
         {
             Views.Menu(app.State, 2);
@@ -25,7 +22,7 @@ namespace ralrovio.Tests
             using (var app = new AppHost())
             {
                 ConnectTests.Connect(app, "WDualB");
-                var device = Device("00:80:E1:26:00:01");
+                var device = AppHost.Device("00:80:E1:26:00:01");
                 OpenStatistics(app);
 
                 // The chart of tensions holds the 144 records, oldest first: point 143 is record 0.
@@ -92,7 +89,7 @@ namespace ralrovio.Tests
             using (var app = new AppHost())
             {
                 ConnectTests.Connect(app, "12345");
-                var device = Device("00:80:E1:26:00:03");
+                var device = AppHost.Device("00:80:E1:26:00:03");
                 var vm = app.State.statisticalVM;
                 OpenStatistics(app);
                 Assert.Equal(30, vm.Periods.Count);
