@@ -118,7 +118,7 @@ namespace ralrovio.Tests
         }
 
         [Fact]
-        public void SpbLsTogglesLightHoursAndSelfManagementAreSentAsTriplets()
+        public void SpbLsBatteryTypeLightHoursAndSelfManagementAreSentAsTriplets()
         {
             using (var app = new AppHost())
             {
@@ -134,11 +134,17 @@ namespace ralrovio.Tests
                 var selfManagement = Views.Find<LTest.LSwitch>(view);
                 selfManagement.OnGesture(LTest.GestureEvent.UpInside, Point.Zero);
 
+                // The battery type: the toggle that is off (lead or lithium) turns the other off.
+                var types = app.State.settingsVM.Groups.SelectMany(g => g).OfType<TogglesSettingVM>().First();
+                var other = Views.Find<LTest.LSwitch>(((ViewCell)Views.CellOf(list, types)).View, w => !w.IsToggled);
+                other.OnGesture(LTest.GestureEvent.UpInside, Point.Zero);
+
                 SaveAndWait(app);
                 // Hour 9 is in the low bytes of the program (@12) and of the reduced power (@38);
-                // self management is bit 7 of Setup1 (@4).
+                // self management is bit 7 of Setup1 (@4), the battery type bit 7 of Setup2 (@5).
                 Assert.True(before[12] != device.Logger[12] || before[38] != device.Logger[38]);
                 Assert.NotEqual(before[4] & 0x80, device.Logger[4] & 0x80);
+                Assert.NotEqual(before[5] & 0x80, device.Logger[5] & 0x80);
                 var data = (SPBLSData)app.State.ConnectedDevice.Data;
                 Assert.Equal((device.Logger[12], device.Logger[38]), (data.ProgramL.val, data.RidottaL.val));
             }
