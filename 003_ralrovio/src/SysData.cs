@@ -125,7 +125,7 @@ namespace ralrovio
     }
 
     /// <summary>
-    /// Values of a two-state flag field read as an int (a battery's selection bit).
+    /// Values of a state flag read as an int, such as battery 2's (FlagService1 bit 8: off or on).
     /// </summary>
     public static class TriStateProperty
     {
