@@ -207,11 +207,9 @@ namespace Android.App
 
         public Views.View CurrentFocus => null;
 
-        public int ThemeResId { get; private set; }
-
+        /// <summary>No theme is drawn here.</summary>
         public void SetTheme(int resId)
         {
-            ThemeResId = resId;
         }
 
         protected virtual void OnCreate(Bundle savedInstanceState)
@@ -479,14 +477,14 @@ namespace Android.Locations
         public const string GpsProvider = "gps";
         public const string ProvidersChangedAction = "android.location.PROVIDERS_CHANGED";
 
-        public bool GpsEnabled { get; private set; } = true;
+        bool gpsEnabled = true;
 
-        public bool IsProviderEnabled(string provider) => provider == GpsProvider && GpsEnabled;
+        public bool IsProviderEnabled(string provider) => provider == GpsProvider && gpsEnabled;
 
         /// <summary>Host hook: turns the GPS provider on or off, as the user would.</summary>
         public void SetGpsEnabled(bool enabled)
         {
-            GpsEnabled = enabled;
+            gpsEnabled = enabled;
             Android.App.Application.Context.SendBroadcast(new Intent(ProvidersChangedAction));
         }
     }

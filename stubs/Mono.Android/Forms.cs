@@ -20,8 +20,6 @@ namespace Xamarin.Forms
 {
     public static class Forms
     {
-        public static bool IsInitialized { get; private set; }
-
         static void LoadReferences(Assembly assembly)
         {
             foreach (var name in assembly.GetReferencedAssemblies())
@@ -44,7 +42,6 @@ namespace Xamarin.Forms
             Device.Info = new Platform.Android.AndroidDeviceInfo();
             Device.SetIdiom(TargetIdiom.Tablet);
             DependencyService.Register<ISystemResourcesProvider, Platform.Android.SystemResourcesProvider>();
-            IsInitialized = true;
         }
     }
 }
@@ -257,11 +254,6 @@ namespace Xamarin.Forms.Platform.Android
 
         public static int ToolbarResource { get; set; }
 
-        protected override void OnCreate(Bundle savedInstanceState)
-        {
-            base.OnCreate(savedInstanceState);
-        }
-
         protected void LoadApplication(Application application)
         {
             this.application = application;
@@ -368,11 +360,9 @@ namespace Xamarin.Essentials
 {
     public static class Platform
     {
-        public static Activity CurrentActivity { get; private set; }
-
+        /// <summary>Nothing of the activity is needed by the Essentials stand-in.</summary>
         public static void Init(Activity activity, Bundle bundle)
         {
-            CurrentActivity = activity;
         }
     }
 }
