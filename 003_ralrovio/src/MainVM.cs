@@ -32,7 +32,7 @@ namespace ralrovio
 
         public bool IsScanBtnVisible => AppState.State.currentView == PageCode.Discovery &&
                                         (AppState.State.bleState == BLEState.Connected ||
-                                        AppState.State.bleState == BLEState.DiconnectRequested ||
+                                        AppState.State.bleState == BLEState.Disconnected ||
                                         AppState.State.bleState == BLEState.Undefined) &&
                                         AppState.State.bleState != BLEState.Scanning &&
                                         AppState.State.bleState != BLEState.ScanRequested;

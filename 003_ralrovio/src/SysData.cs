@@ -120,7 +120,6 @@ namespace ralrovio
         Connecting = 4,
         Connected = 5,
         Disconnecting = 6,
-        DiconnectRequested = 7,
         Undefined = 0xFF
     }
 

@@ -19,6 +19,13 @@ namespace ralrovio.Tests
                 Assert.Equal(PageCode.Discovery, app.State.currentView);
                 Assert.False(app.State.messageView.IsVisible);
                 Assert.False(app.State.menuVM.IsRealtimeItem_Enabled);
+
+                // The Scan button shows again and lists every nearby controller anew.
+                var scan = Views.MultiState(app.State.mainPage, "start_scan.png");
+                Assert.True(Views.Shown(scan));
+                Views.Tap(scan);
+                Assert.Equal(BLEState.Scanning, app.State.bleState);
+                app.RunUntil(() => app.State.discoveryVM.Devices.Count == 4);
             }
         }
 
