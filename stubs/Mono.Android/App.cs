@@ -336,13 +336,11 @@ namespace Android.Views
         Fullscreen = 0x400,
     }
 
+    /// <summary>The stand-in screen is always on and full: flags change nothing.</summary>
     public class Window
     {
-        public WindowManagerFlags Flags { get; private set; }
-
         public void AddFlags(WindowManagerFlags flags)
         {
-            Flags |= flags;
         }
     }
 

@@ -116,7 +116,7 @@ namespace Android.Bluetooth
             return true;
         }
 
-        /// <summary>Classic discovery: one ACTION_FOUND broadcast per classic device in range.</summary>
+        /// <summary>Classic discovery: one ACTION_FOUND broadcast per classic device nearby.</summary>
         public bool StartDiscovery()
         {
             if (!IsEnabled)
@@ -126,7 +126,7 @@ namespace Android.Bluetooth
             foreach (var device in Nearby.Where(d => d.Type == BluetoothDeviceType.Classic))
                 OS.Looper.MainLooper.PostDelayed(() =>
                 {
-                    if (!cts.IsCancellationRequested && device.InRange)
+                    if (!cts.IsCancellationRequested)
                         Android.App.Application.Context.SendBroadcast(new Intent(BluetoothDevice.ActionFound).PutExtra(BluetoothDevice.ExtraDevice, new BluetoothDevice(device)));
                 }, delay += 200);
             return true;
@@ -277,7 +277,7 @@ namespace Android.Bluetooth
         {
             Binder.Run(() =>
             {
-                if (!device.InRange || !Bluetooth.BluetoothAdapter.DefaultAdapter.IsEnabled)
+                if (!Bluetooth.BluetoothAdapter.DefaultAdapter.IsEnabled)
                 {
                     callback.OnConnectionStateChange(this, GattStatus.Failure, ProfileState.Disconnected);
                     return;
@@ -288,13 +288,16 @@ namespace Android.Bluetooth
             }, 30);
         }
 
-        /// <summary>Ends the link; the callback tells of it only when the link was up.</summary>
+        /// <summary>
+        /// Ends the link, from the app or from the device; the callback tells of it only when the
+        /// link was up.
+        /// </summary>
         public void Disconnect()
         {
-            Answer(() => Dropped());
+            Answer(Dropped);
         }
 
-        internal void Dropped()
+        void Dropped()
         {
             if (!Connected)
                 return;
@@ -302,8 +305,6 @@ namespace Android.Bluetooth
             device.Detach(this);
             callback.OnConnectionStateChange(this, GattStatus.Success, ProfileState.Disconnected);
         }
-
-        internal void DropFromDevice() => Answer(() => Dropped());
 
         public bool DiscoverServices()
         {
@@ -401,7 +402,7 @@ namespace Android.Bluetooth
 
         public void Connect()
         {
-            if (!device.InRange || device.BondState != Bond.Bonded || !BluetoothAdapter.DefaultAdapter.IsEnabled)
+            if (device.BondState != Bond.Bonded || !BluetoothAdapter.DefaultAdapter.IsEnabled)
                 throw new IOException("read failed, socket might closed or timeout");
             var input = new DeviceInputStream();
             InputStream = input;
@@ -534,21 +535,14 @@ namespace Android.Bluetooth.LE
         AllMatches = 1,
     }
 
+    /// <summary>The simulated scan has one speed: the mode is not kept.</summary>
     public class ScanSettings
     {
-        public ScanMode Mode { get; private set; }
-
         public class Builder
         {
-            readonly ScanSettings settings = new ScanSettings();
+            public Builder SetScanMode(ScanMode mode) => this;
 
-            public Builder SetScanMode(ScanMode mode)
-            {
-                settings.Mode = mode;
-                return this;
-            }
-
-            public ScanSettings Build() => settings;
+            public ScanSettings Build() => new ScanSettings();
         }
     }
 
@@ -599,7 +593,7 @@ namespace Android.Bluetooth.LE
         }
 
         /// <summary>
-        /// Reports each advertising LE device in range that passes the filters (a filter names a
+        /// Reports each advertising LE device nearby that passes the filters (a filter names a
         /// service the device advertises).
         /// </summary>
         public void StartScan(IList<ScanFilter> filters, ScanSettings settings, ScanCallback callback)
@@ -609,7 +603,7 @@ namespace Android.Bluetooth.LE
             foreach (var device in adapter.Nearby.Where(d => d.Type == BluetoothDeviceType.Le))
                 OS.Looper.MainLooper.PostDelayed(() =>
                 {
-                    if (cts.IsCancellationRequested || !device.InRange)
+                    if (cts.IsCancellationRequested)
                         return;
                     if (filters != null && filters.Count > 0 && !filters.Any(f => f.ServiceUuid == null || device.Advertises(f.ServiceUuid)))
                         return;

@@ -298,12 +298,12 @@ namespace Xamarin.Forms.Platform.Android
         public TElement NewElement { get; }
     }
 
-    /// <summary>A native text field: it keeps the settings it is given.</summary>
+    /// <summary>A native text field that nothing draws: its styling changes nothing.</summary>
     public class EditText : global::Android.Views.View
     {
-        public global::Android.Graphics.Drawables.Drawable Background { get; private set; }
-
-        public void SetBackground(global::Android.Graphics.Drawables.Drawable background) => Background = background;
+        public void SetBackground(global::Android.Graphics.Drawables.Drawable background)
+        {
+        }
 
         public void SetPadding(int left, int top, int right, int bottom)
         {

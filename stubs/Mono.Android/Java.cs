@@ -1,4 +1,4 @@
-// Stand-in for the Java classes that the Droid parts call (java.util.UUID, java.io.IOException,
+// Stand-in for the Java classes that the Droid parts call (java.util.UUID, java.io.File,
 // java.lang.Thread), on top of .NET.
 using System;
 
@@ -31,13 +31,6 @@ namespace Java.IO
         }
 
         public string AbsolutePath { get; }
-    }
-
-    public class IOException : Exception
-    {
-        public IOException(string message) : base(message)
-        {
-        }
     }
 }
 

@@ -91,11 +91,8 @@ namespace Android.Graphics.Drawables
 
     public class GradientDrawable : Drawable
     {
-        public int Color { get; private set; }
-
         public void SetColor(int argb)
         {
-            Color = argb;
         }
     }
 }

@@ -33,7 +33,6 @@ namespace Android.Bluetooth
         public string Kind { get; private set; }
         /// <summary>The PIN (a host may change it, as another tablet would).</summary>
         public ushort Pin { get; set; }
-        public bool InRange { get; set; } = true;
         public Bond BondState { get; internal set; } = Bond.None;
         public byte[] Logger { get; private set; }
         string gapName;
@@ -91,18 +90,11 @@ namespace Android.Bluetooth
             return d;
         }
 
-        /// <summary>Host hook: the stored value of a characteristic ("0102", or a whole UUID).</summary>
+        /// <summary>Host hook: the stored value of a characteristic ("0102").</summary>
         public byte[] GetCharacteristic(string id)
         {
             lock (this)
-                return chars.TryGetValue(id.Length == 4 ? Uuid(id) : id.ToLowerInvariant(), out var v) ? v.ToArray() : null;
-        }
-
-        /// <summary>Host hook: the device's own change of a characteristic (one of its counters, say).</summary>
-        public void SetCharacteristic(string id, byte[] value)
-        {
-            lock (this)
-                chars[Uuid(id)] = value.ToArray();
+                return chars.TryGetValue(Uuid(id), out var v) ? v.ToArray() : null;
         }
 
         /// <summary>Host hook: the device records new values as record n (0: the live one).</summary>
@@ -161,7 +153,7 @@ namespace Android.Bluetooth
             lock (links)
                 gatts = links.ToList();
             foreach (var gatt in gatts)
-                gatt.DropFromDevice();
+                gatt.Disconnect();
             socket?.Close();
         }
 
