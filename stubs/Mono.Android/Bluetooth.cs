@@ -306,6 +306,13 @@ namespace Android.Bluetooth
             callback.OnConnectionStateChange(this, GattStatus.Success, ProfileState.Disconnected);
         }
 
+        /// <summary>Releases the client: the link, if still up, ends with no callback.</summary>
+        public void Close()
+        {
+            Connected = false;
+            device.Detach(this);
+        }
+
         public bool DiscoverServices()
         {
             if (!Connected)

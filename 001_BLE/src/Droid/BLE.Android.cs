@@ -106,7 +106,7 @@ namespace BLE.Droid
             BLEBondStateChange_BroadcastReceiver BLEBondStateChangeReceiver = new BLEBondStateChange_BroadcastReceiver();
             // Bonding finishes asynchronously. Once bonded, the step that pairing held back is
             // resumed: service discovery for low energy targets, or the socket connection for
-            // classic targets. TargetDevice must still be set when this fires.
+            // classic targets. A bond that ends with no target (after a Disconnect) resumes nothing.
             BLEBondStateChangeReceiver.OnBLEBondStateChanged += (state) =>
             {
                 switch (state)
@@ -114,8 +114,10 @@ namespace BLE.Droid
                     case (int)Bond.Bonding:
                         break;
                     case (int)Bond.Bonded:
-                        // TargetDevice is null after Disconnect, so a bond change that arrives
-                        // after a disconnect reaches this line with no target.
+                        if (TargetDevice == null)
+                        {
+                            break;
+                        }
                         if (TargetDevice.BTVersion == BluetoothVersion.LowEnergy)
                         {
                             BLE_gatt.DiscoverServices();
@@ -123,8 +125,9 @@ namespace BLE.Droid
                         else
                         {
                             // Connect_BT calls Disconnect first, which clears TargetDevice. It is
-                            // then set again from the device passed in here.
-                            Connect_BT(this.BLEDevice);
+                            // then set again from the device passed in here. Its socket connect
+                            // blocks, so it runs off the main thread that delivers this broadcast.
+                            System.Threading.Tasks.Task.Run(() => Connect_BT(this.BLEDevice));
                         }
                         break;
                     case (int)Bond.None:
@@ -310,8 +313,8 @@ namespace BLE.Droid
 
         public bool Connect_BLE(BLEDevice device, BLEService[] services)
         {
-            // Any earlier link is torn down first. SelectedDevice is not cleared, so if the MAC is
-            // not in the list the previous device may still be used.
+            // Any earlier link is torn down first, and the device is looked up anew, so a MAC that
+            // is not in the list connects nothing.
             Disconnect();
             state = BTState.Disconnected;
             if ((device == null) || (device.Name == null) || (device.MAC == null) || (services == null))
@@ -319,6 +322,7 @@ namespace BLE.Droid
                 return false;
             }
             TargetDevice = device;
+            SelectedDevice = null;
             BLE_services = services;
             foreach (var dev in BT_AvailableDevices)
             {
@@ -368,6 +372,7 @@ namespace BLE.Droid
                 return false;
             }
             TargetDevice = device;
+            SelectedDevice = null;
             // look for selected device in available device list
             foreach (var dev in BT_AvailableDevices)
             {
@@ -410,9 +415,10 @@ namespace BLE.Droid
                 if (bNext)
                 {
                     UUID uuid = UUID.FromString("00001101-0000-1000-8000-00805F9B34FB");
+                    BluetoothSocket socket = null;
                     try
                     {
-                        BluetoothSocket socket = SelectedDevice.CreateRfcommSocketToServiceRecord(uuid);
+                        socket = SelectedDevice.CreateRfcommSocketToServiceRecord(uuid);
                         // Connect blocks until the link is made or fails, so this must not be
                         // called from the UI thread. A failure raises IOException, which returns
                         // false.
@@ -438,6 +444,7 @@ namespace BLE.Droid
                     catch (System.IO.IOException e)
                     {
                         logger("Connect Exception " + e.Message);
+                        socket?.Close();
                         return false;
                     }
                 }
@@ -448,9 +455,9 @@ namespace BLE.Droid
         {
             if (this.BLEDevice != null)
             {
-                // A Dual device falls through both branches, so neither its GATT link nor its
-                // classic thread is closed here.
-                if (this.BLEDevice.BTVersion == BluetoothVersion.LowEnergy)
+                // A Dual device may be linked either way, so both its GATT link and its classic
+                // thread are closed.
+                if ((this.BLEDevice.BTVersion == BluetoothVersion.LowEnergy) || (this.BLEDevice.BTVersion == BluetoothVersion.Dual))
                 {
                     if (BLE_gatt != null)
                         BLE_gatt.Disconnect();
@@ -458,7 +465,7 @@ namespace BLE.Droid
                         BLE_gattServices.Clear();
                     BLE_gattServices = null;
                 }
-                else if (this.BLEDevice.BTVersion == BluetoothVersion.Classic)
+                if ((this.BLEDevice.BTVersion == BluetoothVersion.Classic) || (this.BLEDevice.BTVersion == BluetoothVersion.Dual))
                 {
                     if (bt_classic_thread != null)
                         bt_classic_thread.Cancel();
@@ -538,7 +545,7 @@ namespace BLE.Droid
             int iIndex = -1;
             if (this.BLEDevice == null)
                 return iIndex;
-            if (this.BLEDevice.BTVersion == BluetoothVersion.LowEnergy)
+            if ((this.BLEDevice.BTVersion == BluetoothVersion.LowEnergy) || (this.BLEDevice.BTVersion == BluetoothVersion.Dual))
             {
                 // find characteristic from BluetoothGatt
                 BluetoothGattCharacteristic btCharacter = GetCharacteristic(characteristic);
@@ -656,9 +663,11 @@ namespace BLE.Droid
             else if (newState == ProfileState.Disconnected)
             {
                 logger("BLE_OnConnectionStateChange Disconnected.");
-                // Disconnect drops the cached services and the target. BLEDevice is kept until the
-                // notification below has passed it to listeners.
+                // Disconnect drops the cached services and the target, and the GATT client is
+                // released. BLEDevice is kept until the notification below has passed it to
+                // listeners.
                 Disconnect();
+                gatt.Close();
                 state = BTState.Disconnected;
                 // Notify back
                 Device.BeginInvokeOnMainThread(() =>
@@ -824,7 +833,8 @@ namespace BLE.Droid
         #region (utility)
         private BluetoothGattCharacteristic GetCharacteristic(BLECharacteristic character)
         {
-            if (SelectedDevice == null)
+            // No services are cached before discovery or after a disconnect.
+            if (SelectedDevice == null || BLE_gattServices == null)
             {
                 return null;
             }

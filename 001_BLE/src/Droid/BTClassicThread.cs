@@ -92,10 +92,10 @@ namespace BLE.Droid
                 catch (IOException e)
                 {
                     handler.logger.Invoke($"BTClassicThread Disconnected {e.Message}");
-                    // Close runs here and again after the loop, but the null checks make the
-                    // second call skip the streams and socket. OnBTClassicClose still fires twice.
+                    // Close runs here only: returning skips the Close after the loop, so
+                    // OnBTClassicClose fires once.
                     Close();
-                    break;
+                    return;
                 }
             }
 
@@ -111,12 +111,14 @@ namespace BLE.Droid
             int result = -1;
             try
             {
-                if (outStream == null) return result;
+                // The reader thread's Close may null the field meanwhile: this write keeps its stream.
+                Stream stream = outStream;
+                if (stream == null) return result;
                 if (buffer == null) return result;
              
-                outStream.Write(buffer, 0, buffer.Length);
+                stream.Write(buffer, 0, buffer.Length);
                 handler.logger.Invoke($"BTClassicThread Wrote {buffer.Length} bytes");
-                outStream.Flush();
+                stream.Flush();
                 result = buffer.Length;
             }
             catch (IOException e)
