@@ -100,7 +100,7 @@ namespace LTest
         }
 
 
-        public static readonly BindableProperty OrientationProperty = BindableProperty.Create("Orientation", typeof(FaderBalanceOrientation), typeof(FaderBalanceOrientation), FaderBalanceOrientation.Horizontal);
+        public static readonly BindableProperty OrientationProperty = BindableProperty.Create("Orientation", typeof(FaderBalanceOrientation), typeof(FaderBalanceChart), FaderBalanceOrientation.Horizontal);
 
         public FaderBalanceOrientation Orientation
         {

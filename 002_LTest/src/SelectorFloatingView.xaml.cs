@@ -130,13 +130,13 @@ namespace LTest
 
             System.Diagnostics.Debug.WriteLine("FloatingListView LimitRectangleIfNeeded rect X " + rect.X.ToString() + " Top " + rect.Top.ToString());
 
-            if (rect_.Height > this.Height)
+            if (rect_.Height > this.Height - 20)
             {
                 rect_.Height = this.Height - 20;
                 rect_.Y = 10;
             }
 
-            if (rect_.Width > this.Width)
+            if (rect_.Width > this.Width - 20)
             {
                 rect_.Width = this.Width - 20;
                 rect_.X = 10;
@@ -152,7 +152,7 @@ namespace LTest
                 rect_.Y = this.Height - rect_.Height - 10;
             }
 
-            System.Diagnostics.Debug.WriteLine("FloatingListView LimitRectangleIfNeeded rect X " + rect.X.ToString() + " Top " + rect.Top.ToString());
+            System.Diagnostics.Debug.WriteLine("FloatingListView LimitRectangleIfNeeded rect X " + rect_.X.ToString() + " Top " + rect_.Top.ToString());
 
             return rect_;
         }
