@@ -42,14 +42,11 @@ namespace ralrovio
             bNavigationEnabled = false;  // can't do anything
             ShowView(PageCode.Discovery);
 
-            // The else-if below tests the same condition as this branch, so its InvalidPassphrase
-            // message is never shown. Only the wrong-PIN message or the connection error can
-            // appear.
             if ((discoveryVM != null) && (ret == ErrorCode.BLEInvalidPassword))
             {
                 discoveryVM.ShowWrongPINMessage();
             }
-            else if ((discoveryVM != null) && (ret == ErrorCode.BLEInvalidPassword))
+            else if ((discoveryVM != null) && (ret == ErrorCode.BLEInvalidPassphrase))
             {
                 ShowMessageView(true, Messages.TitleError, Messages.InvalidPassphrase, Messages.Ok);
             }
@@ -310,6 +307,7 @@ namespace ralrovio
 
             // value
             String cmd_value = String.Format(":WR0x0A00,{0}\r\n", value);
+        value_again:
             ret = await BT_Write(cmd_value, ct, 1);
             if ((ret == ErrorCode.Success) && !ct.IsCancellationRequested)
             {
@@ -319,13 +317,12 @@ namespace ralrovio
                 var bt_Read = await BT_Read(1, ct, 1);
                 ret = bt_Read.ret;
                 read_data = bt_Read.data;
-                // When the echo differs from value, attempt only goes from 0 to 1. So this sets
-                // BLEInvalidValue only when n_attempts is 1 or less. Otherwise a mismatch still
-                // returns Success.
+                // When the echo differs from value, the step is sent again, up to n_attempts
+                // times; then it ends with BLEInvalidValue.
                 if ((ret == ErrorCode.Success) && !ct.IsCancellationRequested && (read_data != null) && (read_data.Length == 1) && (read_data[0] != value))
                 {
                     attempt++;
-                    if (attempt >= n_attempts) { ret = ErrorCode.BLEInvalidValue; }
+                    if (attempt >= n_attempts) { ret = ErrorCode.BLEInvalidValue; } else { goto value_again; }
                 }
             }
 
@@ -334,8 +331,9 @@ namespace ralrovio
                 // address
                 attempt = 0;
                 String cmd_address = String.Format(":WR0x0A01,{0}\r\n", address);
-                // The value and address steps try only once to write and once to read, whatever
-                // n_attempts is. Only the command step uses n_attempts.
+                // Each send of the value and address steps tries only once to write and once to
+                // read, whatever n_attempts is. Only the command step passes n_attempts on.
+            address_again:
                 ret = await BT_Write(cmd_address, ct, 1);
                 if ((ret == ErrorCode.Success) && !ct.IsCancellationRequested)
                 {
@@ -343,11 +341,10 @@ namespace ralrovio
                     var bt_Read = await BT_Read(1, ct, 1);
                     ret = bt_Read.ret;
                     read_data = bt_Read.data;
-                    // The address reply is compared with value, not with address.
-                    if ((ret == ErrorCode.Success) && !ct.IsCancellationRequested && (read_data != null) && (read_data.Length == 1) && (read_data[0] != value))
+                    if ((ret == ErrorCode.Success) && !ct.IsCancellationRequested && (read_data != null) && (read_data.Length == 1) && (read_data[0] != address))
                     {
                         attempt++;
-                        if (attempt >= n_attempts) { ret = ErrorCode.BLEInvalidValue; }
+                        if (attempt >= n_attempts) { ret = ErrorCode.BLEInvalidValue; } else { goto address_again; }
                     }
                 }
 
@@ -356,6 +353,7 @@ namespace ralrovio
                     // command
                     attempt = 0;
                     String cmd_command = String.Format(":WR0x0900,{0}\r\n", command);
+                command_again:
                     ret = await BT_Write(cmd_command, ct, n_attempts);
                     if ((ret == ErrorCode.Success) && !ct.IsCancellationRequested)
                     {
@@ -363,11 +361,10 @@ namespace ralrovio
                         var bt_Read = await BT_Read(1, ct, n_attempts);
                         ret = bt_Read.ret;
                         read_data = bt_Read.data;
-                        // The command reply is also compared with value.
-                        if ((ret == ErrorCode.Success) && !ct.IsCancellationRequested && (read_data != null) && (read_data.Length == 1) && (read_data[0] != value))
+                        if ((ret == ErrorCode.Success) && !ct.IsCancellationRequested && (read_data != null) && (read_data.Length == 1) && (read_data[0] != command))
                         {
                             attempt++;
-                            if (attempt >= n_attempts) { ret = ErrorCode.BLEInvalidValue; }
+                            if (attempt >= n_attempts) { ret = ErrorCode.BLEInvalidValue; } else { goto command_again; }
                         }
                     }
 
@@ -842,7 +839,7 @@ namespace ralrovio
                 LOGUtils.Log(TAG, "Login not done. Ble return ReadSameAsWrite and flag bWasConnected is true.", AppDef.VerbW, AppDef.LogBLE_State);
             }
 
-            if (bDone)
+            if (bDone && (ret == ErrorCode.Success))
             {
                 // The PIN is stored only after the device has actually accepted it.
                 SaveConnectedDevicePassword(password);
@@ -892,11 +889,12 @@ namespace ralrovio
                 read_count++;
             }            
 
-            // An answer still equal to the request after 10 reads falls through the checks below
-            // and returns ret, usually Success. Short or null answers also return ret.
+            // An answer still equal to the request after 10 reads means the change was never
+            // confirmed; a null or short answer is no confirmation either.
             if (ret != ErrorCode.Success) { return ret; }
-            if (rec == null) { return ret; }
-            if (rec.Length<6) { return ret; }
+            if (same == 0) { return ErrorCode.BLEReadSameAsWrite; }
+            if (rec == null) { return ErrorCode.NullObject; }
+            if (rec.Length<6) { return ErrorCode.BLEInvalidDataLen; }
             // The first byte means the same here as in login (2 = rejected). A good change answers
             // 1,2.
             if (rec[0] == 2) { return ErrorCode.BLEInvalidPassword; }

@@ -151,7 +151,7 @@ namespace ralrovio
             DateTime now = DateTime.Now;
             DateTime then = PreferencesMan.GetStatDataUpdateTime(period);
 
-            if ((int)(now - then).TotalMilliseconds >= AppDef.STATISTICAL_DATA_EXPIREDTIME)
+            if ((now - then).TotalMilliseconds >= AppDef.STATISTICAL_DATA_EXPIREDTIME)
                 goto end;
             LOGUtils.Log(TAG, "UpdateStatisticalData saved data not expired. Use them.", AppDef.VerbD, AppDef.LogStatisticalValue);
 
@@ -201,8 +201,9 @@ namespace ralrovio
                             break;
                         }
 
+                        byte progress_idx = idx;
                         Device.BeginInvokeOnMainThread(() => {
-                            string progress = string.Format(Messages.LoadingStatDataPercFormat, (144 - idx) * 100f / 144f);
+                            string progress = string.Format(Messages.LoadingStatDataPercFormat, (144 - progress_idx) * 100f / 144f);
                             this.statisticalVM.UpdateWaitBar(progress, null);
                         });
 
@@ -219,6 +220,9 @@ namespace ralrovio
                             }
                         }
                         if (internal_ret != ErrorCode.Success || data == null) {
+                            // No record (no device any more) is a failed load, not a saved one.
+                            if (internal_ret == ErrorCode.Success)
+                                internal_ret = ErrorCode.NullObject;
                             break;
                         }
                         datas[144 - idx] = data;
@@ -311,7 +315,11 @@ namespace ralrovio
                 if (ret) {
                     LOGUtils.Log(TAG, "CancelStatisticalUpdate pop context of period " + ctx.period, AppDef.VerbD, AppDef.LogStatisticalValue);
                     ctx.UpdStatTokenSource.Cancel();
-                    ctx.UpdStatTask.Wait();
+                    // A task cancelled before it ran, or one that failed, ends the wait too.
+                    try {
+                        ctx.UpdStatTask.Wait();
+                    } catch (AggregateException) {
+                    }
                 }
                 UpdateStatQueue.Unlock();
             }
@@ -573,7 +581,7 @@ namespace ralrovio
                 FileSystemUtils.DeleteFileInDirectory(AppDef.ROOT_SPECIALFOLDER, AppDef.DEVICES_FILENAME, AppDef.DATA_FOLDER_NAME);
             }
 
-            FileSystemUtils.NewFile(AppDef.ROOT_SPECIALFOLDER, AppDef.DEVICES_FILENAME, AppDef.DATA_FOLDER_NAME, true);
+            ret = FileSystemUtils.NewFile(AppDef.ROOT_SPECIALFOLDER, AppDef.DEVICES_FILENAME, AppDef.DATA_FOLDER_NAME, true);
             if (to_save != null) {
                 FileSystemUtils.AppendAllLines(AppDef.ROOT_SPECIALFOLDER, AppDef.DEVICES_FILENAME, to_save, AppDef.DATA_FOLDER_NAME);
             }
@@ -697,6 +705,7 @@ namespace ralrovio
             if (this.wfp == null) {
                 return -1;
             }
+            this.wfp.WriteExtFilePermissionChanged -= this.WriteExtFilePermissionChanged;
             this.wfp.WriteExtFilePermissionChanged += this.WriteExtFilePermissionChanged;
             if (!this.wfp.CheckWriteExtFilePermission()) {
                 bool ret = this.wfp.RequestWriteExtFilePermission();
@@ -742,6 +751,7 @@ namespace ralrovio
             if (this.wfp == null) {
                 return;
             }
+            this.wfp.WriteExtFilePermissionChanged -= this.WriteExtFilePermissionChanged;
             this.wfp.WriteExtFilePermissionChanged += this.WriteExtFilePermissionChanged;
             if (!this.wfp.CheckWriteExtFilePermission()) {
                 bool ret = this.wfp.RequestWriteExtFilePermission();

@@ -25,19 +25,19 @@ namespace ralrovio
             // Close eventual floating selector 
             HideSelectorView();
 
-            // The waiting overlay is posted before the re-entrancy check, so a second call that
-            // returns SaveSettingsAlreadyRunning still posts a show request.
-            Device.BeginInvokeOnMainThread(() =>
-            {
-                ShowWaitingView(true, Messages.SavingSettings);
-            });
-
             // A non-null source means a save is in flight; it is reset to null only after the
             // running task has finished.
             if (SaveTaskTokenSource != null)
             {
                 return ErrorCode.SaveSettingsAlreadyRunning;
             }
+
+            // The waiting overlay is posted after the re-entrancy check, so a second call that
+            // returns SaveSettingsAlreadyRunning posts no show request that nothing would hide.
+            Device.BeginInvokeOnMainThread(() =>
+            {
+                ShowWaitingView(true, Messages.SavingSettings);
+            });
 
             SaveTaskTokenSource = new CancellationTokenSource();
             CancellationToken ct = SaveTaskTokenSource.Token;
@@ -46,8 +46,8 @@ namespace ralrovio
             int wait_time = 1000;
 
             // Passing ct to Task.Run means a cancel before the task starts makes the await throw
-            // OperationCanceledException. In that case the body never runs, the overlay posted
-            // above is not hidden by it, and ret stays Unknown.
+            // OperationCanceledException. In that case the body never runs, so the catch below
+            // hides the overlay posted above and returns CancelledByUser.
             var oTask = Task.Run(async () => 
             {
                 ErrorCode task_ret = ErrorCode.Unknown;
@@ -351,13 +351,12 @@ namespace ralrovio
                                                     goto Exit;
                                                 }
                                                 ushort new_pass = settingsVM.GetNewPassword();
-                                                // A new PIN of 0 means "keep the PIN". The jump to
-                                                // Exit returns task_ret, which is Success from the
-                                                // password lookup, so characteristics 2 to 5 are
-                                                // skipped and the save reports Success.
+                                                // A new PIN of 0 means "keep the PIN": the change
+                                                // is skipped and characteristics 2 to 5 are still
+                                                // written.
                                                 if (new_pass == 0) // Do not change the PIN
                                                 {
-                                                    goto Exit;
+                                                    goto PinDone;
                                                 }
 
                                                 if (ct.IsCancellationRequested)
@@ -379,6 +378,7 @@ namespace ralrovio
                                                 Thread.Sleep(wait_time);
                                             }
 
+                                        PinDone:
                                             if (ct.IsCancellationRequested)
                                             {
                                                 task_ret = ErrorCode.CancelledByUser;
@@ -495,14 +495,16 @@ namespace ralrovio
             catch (OperationCanceledException e)
             {
                 Console.WriteLine($"OperationCanceledException thrown with message: {e.Message}");
+                ret = ErrorCode.CancelledByUser;
+                Device.BeginInvokeOnMainThread(() => ShowWaitingView(false));
             }
             finally
             {
                 // Disposing before nulling means a concurrent OnSaveSettingsCancel could touch a
-                // disposed source between these lines.
+                // disposed source between these lines. Both run whatever the save threw.
                 SaveTaskTokenSource.Dispose(); 
+                SaveTaskTokenSource = null;
             }
-            SaveTaskTokenSource = null;
             oTask = null;
             return ret;
         }
@@ -653,11 +655,12 @@ namespace ralrovio
                 else
                 {
                     ShowViewInternal(PageCode.Realtime);
+                    previousView = PageCode.Realtime;
                 }
             }
 
-            // currentView takes previousView even when backToPrevView is false, and that may be
-            // Unknown.
+            // currentView takes previousView (the page shown when backToPrevView is true); when it
+            // is false that may be Unknown, and the caller's ShowView sets the page next.
             currentView = previousView;
             previousView = PageCode.Unknown;
             mainVM.UpdateGUI_NavBar();
@@ -728,9 +731,12 @@ namespace ralrovio
                         ShowMessageView(true, Messages.TitleError, Messages.SavingTestModeError, Messages.Ok);
                     }
                     ShowWaitingView(false);
-                    // Runs even on failure, so the realtime view shows the requested values
-                    // whether or not they were written. If realtimeVM was null, this line throws.
-                    realtimeVM.UpdateTestMode(lamp_level, test_mode, aux_port);
+                    // On failure the realtime view shows the device's values, not the requested
+                    // ones.
+                    if (ret == ErrorCode.Success)
+                        realtimeVM.UpdateTestMode(lamp_level, test_mode, aux_port);
+                    else
+                        realtimeVM?.UpdateTestMode(GetTestLampLevel(), IsTestModeEnabled(), IsAuxPortEnabled());
                 });
                 return ret;
             });            

@@ -148,6 +148,12 @@ namespace ralrovio {
             // flat signal is widened by 1 so the Y range stays above zero.
             if(min_y == max_y)
                 max_y = min_y + 1;
+            // With no sample (an empty array, or a device type not handled above) the axes are
+            // those of the empty chart, 0..10.
+            if(min_y > max_y) {
+                min_y = 0;
+                max_y = 1;
+            }
 
             Datas = datas;
 

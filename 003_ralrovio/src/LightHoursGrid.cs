@@ -40,7 +40,7 @@ namespace ralrovio
         private void UpdateChildren()
         {
             // Clearing first keeps old shapes out of the layout, but handlers attached to the
-            // previous items are not detached here.
+            // previous items are not detached here; an item given again keeps a single handler.
             this.Children.Clear();
 
             if (ItemsSource != null)
@@ -63,6 +63,7 @@ namespace ralrovio
                 {
                     // Lets a later CurrState change on the item reach its shape without rebuilding
                     // the grid.
+                    mltDesc.PropertyChanged -= MltDesc_PropertyChanged;
                     mltDesc.PropertyChanged += MltDesc_PropertyChanged;
                     //creating one element
                     StackLayout stk = new StackLayout()

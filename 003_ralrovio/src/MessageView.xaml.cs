@@ -114,22 +114,26 @@ namespace ralrovio
             // throws.
             LOGUtils.Log("MessageView", (MessageText != null ? MessageText : "empty msg") + " -> Ok clicked", AppDef.VerbI, true);
 
-            OkAction?.Invoke();
+            Action action = OkAction;
 
             // Hiding goes through AppState rather than setting IsVisible here, so the shared state
-            // stays in step; the callback runs first and may itself open a new message.
+            // stays in step; it comes before the callback, which may itself open a new message.
             if (bAutoHide)
                 AppState.State.ShowMessageView(false, null, null, null, null, null, null, true);
+
+            action?.Invoke();
         }
 
         void CancelClicked(object sender, EventArgs e)
         {
             LOGUtils.Log("MessageView", (MessageText != null ? MessageText : "empty msg") + " -> Cancel clicked", AppDef.VerbI, true);
 
-            CancelAction?.Invoke();
+            Action action = CancelAction;
 
             if (bAutoHide)
                 AppState.State.ShowMessageView(false, null, null, null, null, null, null, true);
+
+            action?.Invoke();
         }
     }
 }

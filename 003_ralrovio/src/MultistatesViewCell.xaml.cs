@@ -134,6 +134,7 @@ namespace ralrovio
 
                     // The handler copies only CurrState to the image with the same RefId, so later
                     // changes to other view model properties do not reach the shown image.
+                    mltDesc.PropertyChanged -= MltDesc_PropertyChanged;
                     mltDesc.PropertyChanged += MltDesc_PropertyChanged;
 
                     multi.VerticalOptions = LayoutOptions.CenterAndExpand;

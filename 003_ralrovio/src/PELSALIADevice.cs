@@ -1148,13 +1148,13 @@ namespace ralrovio
                         obj.FlagService2.bytes = Flag2;
                         obj.TimerOre = TimerOre;
 
-                        // If none of the 12 V, 24 V or overtemp bits (bit0, bit1, bit3) are set,
-                        // bit0 is forced to 1. GetSystemType then reports System12 rather than
-                        // Unknown, and IsInOvertemp stays 0. The forced bit is held only in memory
-                        // and is replaced on the next frame.
+                        // If none of the 12 V, 24 V or 48 V bits (bit0, bit1, bit2) are set, bit0
+                        // is forced to 1. GetSystemType then reports System12 rather than
+                        // Unknown. The forced bit is held only in memory and is replaced on the
+                        // next frame.
                         if(obj.FlagService0.bit0 == 0 &&
                            obj.FlagService0.bit1 == 0 &&
-                           obj.FlagService0.bit3 == 0)
+                           obj.FlagService0.bit2 == 0)
                         {
                             //Set PELSALIA 12 by default
                             obj.FlagService0.bit0 = 1;
@@ -1214,11 +1214,11 @@ namespace ralrovio
                         obj.VEoCharge = VeoCharge;
                         obj.FlagService0.bytes = Flag0;
 
-                        // Same default as the WDualB branch: if bit0, bit1 and bit3 are all clear,
+                        // Same default as the WDualB branch: if bit0, bit1 and bit2 are all clear,
                         // bit0 is set so the system reports as 12 V.
                         if(obj.FlagService0.bit0 == 0 &&
                            obj.FlagService0.bit1 == 0 &&
-                           obj.FlagService0.bit3 == 0)
+                           obj.FlagService0.bit2 == 0)
                         {
                             obj.FlagService0.bit0 = 1;
                         }

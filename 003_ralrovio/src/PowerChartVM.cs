@@ -195,6 +195,12 @@ namespace ralrovio {
                 datas.Add(pConsDatas);
                 datas.Add(pBat1Datas);
             }
+            // With no sample (an empty array, or a device type not handled above) the axes are
+            // those of the empty chart, 0..10.
+            if(min_y > max_y) {
+                min_y = 0;
+                max_y = 1;
+            }
 
             Datas = datas;
 

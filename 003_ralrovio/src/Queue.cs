@@ -81,9 +81,9 @@ namespace ralrovio
         // Lock access
         public void Lock()
         {
-            // bLocked keeps repeated Lock calls from entering the monitor more than once; Unlock
-            // must run on the same thread that locked.
-            if (!bLocked)
+            // Repeated Lock calls on the thread that holds the monitor enter it only once; another
+            // thread waits for it. Unlock must run on the same thread that locked.
+            if (!Monitor.IsEntered(csQueueAccess))
             {
                 Monitor.Enter(csQueueAccess);
                 bLocked = true;
@@ -93,7 +93,7 @@ namespace ralrovio
         // Unlock access
         public void Unlock()
         {
-            if (bLocked)
+            if (Monitor.IsEntered(csQueueAccess))
             {
                 Monitor.Exit(csQueueAccess);
             }
@@ -137,17 +137,23 @@ namespace ralrovio
         public void Clear()
         {
             Monitor.Enter(csQueueAccess);
-            // A null callback means items are simply dropped.
-            if (onRemoveCallback != null)
+            try
             {
-                foreach(T pck in queue)
+                // A null callback means items are simply dropped.
+                if (onRemoveCallback != null)
                 {
-                    onRemoveCallback(pck);
+                    foreach(T pck in queue)
+                    {
+                        onRemoveCallback(pck);
+                    }
                 }
-            }
 
-            queue.Clear();
-            Monitor.Exit(csQueueAccess);
+                queue.Clear();
+            }
+            finally
+            {
+                Monitor.Exit(csQueueAccess);
+            }
         }
 
         #endregion

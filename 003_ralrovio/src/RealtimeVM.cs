@@ -312,8 +312,8 @@ namespace ralrovio
         public ObservableCollection<ItemVM> CurrentValueList { get; set; }
 
         /// <summary>
-        /// The list starts empty and stays empty until UpdateListViewItems runs for a known device
-        /// type.
+        /// The list starts empty and stays empty until UpdateListViewItems runs for a connected
+        /// device.
         /// </summary>
         public RealtimeVM()
         {
@@ -335,9 +335,9 @@ namespace ralrovio
             CurrentValueList.Clear();
 
             PELSALIADeviceType type = AppState.State.GetConnectedDeviceType();
-            // With the type Unknown the list is left empty and the warning VMs keep their previous
-            // instances. The Unknown case inside the switch below is therefore never reached.
-            if (type == PELSALIADeviceType.Unknown)
+            // With no device the list is left empty. A connected device of the base type Unknown
+            // gets the base rows below.
+            if (AppState.State.ConnectedDevice == null)
                 return;
 
             // These are recreated on every rebuild, so any reference held from an earlier
@@ -687,18 +687,24 @@ namespace ralrovio
         }
 
         /// <summary>
-        /// This fires on a thread-pool thread, not the UI thread, because System.Timers.Timer
-        /// raises Elapsed there. It sets the visible flag first, so the getter's SPB20 check still
-        /// decides whether the panel actually shows.
+        /// This fires on a thread-pool thread, because System.Timers.Timer raises Elapsed there, so
+        /// the panel is opened on the UI thread, unless a release has discarded this timer first.
+        /// It sets the visible flag first, so the getter's SPB20 check still decides whether the
+        /// panel actually shows.
         /// </summary>
         private void ConsLP_Timer_Elapsed(object sender, ElapsedEventArgs e)
         {
-            IsTestModeViewVisible = true;
-            UpdateTestMode(AppState.State.GetTestLampLevel(),
-                 AppState.State.IsTestModeEnabled(),
-                 AppState.State.IsAuxPortEnabled());
-            // Releases the timer so the next long press starts from scratch.
-            StopConsumptionLongPressTimer();
+            Device.BeginInvokeOnMainThread(() =>
+            {
+                if (ConsLP_Timer != sender)
+                    return;
+                IsTestModeViewVisible = true;
+                UpdateTestMode(AppState.State.GetTestLampLevel(),
+                     AppState.State.IsTestModeEnabled(),
+                     AppState.State.IsAuxPortEnabled());
+                // Releases the timer so the next long press starts from scratch.
+                StopConsumptionLongPressTimer();
+            });
         }
 
         public void StopConsumptionLongPressTimer()

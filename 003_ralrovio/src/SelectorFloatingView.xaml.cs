@@ -41,7 +41,8 @@ namespace ralrovio {
 		private void ShowContent(Rectangle e) {
 			Utils.LOGUtils.Log(TAG, "ShowContent", AppDef.VerbD, true);
 			// The caller's rectangle covers only the list rows, so the title and both paddings are
-			// added to fit the whole panel.
+			// added to fit the whole panel; a retry starts again from the caller's rectangle.
+			Rectangle requested = e;
 			e.Height += (ViewModel.LBL_title_height +
 				FloatingView.Padding.VerticalThickness + FloatingView_StackLayout.Padding.VerticalThickness);
 
@@ -52,7 +53,7 @@ namespace ralrovio {
 				Task.Run(async () => {
 					Thread.Sleep(1);
 					Device.BeginInvokeOnMainThread(() => {
-						ShowContent(e);
+						ShowContent(requested);
 					});
 				});
 				return;
@@ -110,12 +111,12 @@ namespace ralrovio {
 				return Rectangle.Zero;
 			}
 
-			if (rect.Height > Height) {
+			if (rect.Height > Height - 20) {
 				rect.Height = Height - 20;
 				rect.Y = 10;
 			}
 
-			if (rect.Width > Width) {
+			if (rect.Width > Width - 20) {
 				rect.Width = Width - 20;
 				rect.X = 10;
 			}

@@ -1217,7 +1217,7 @@ namespace ralrovio
                             DropDown.Title = (battery == BatteryType.Lithium) ? SettingsFactory.BATTERY1_CHARGEVOLTAGE_25 : SettingsFactory.BATTERY1_CHARGEVOLTAGE_FIXED;
 
                             List <SelectorItem> items_ChargeVoltage = SettingsFactory.GetBatteryChargeVoltageList(system_type, battery);
-                            byte cv = (byte)(this.SPBLS_SettData.Setup2_SPBLS & 3);
+                            byte cv = (byte)((this.SPBLS_SettData.Setup1_SPBLS >> 4) & 7);
                             var selItem_ChargeVoltage = SettingsFactory.GetSelected(items_ChargeVoltage, (short)cv);
                             DropDown.Items = items_ChargeVoltage;
                             DropDown.SelItem = selItem_ChargeVoltage;

@@ -121,6 +121,12 @@ namespace ralrovio
 			{
 				max = min + 1f;
 			}
+			// With no sample (an empty array) the axes are those of the empty chart, 0..10.
+			if (min > max)
+			{
+				min = 0f;
+				max = 1f;
+			}
 
 			l_datas.Add(tBatDatas);
 			l_datas.Add(tIntDatas);

@@ -153,8 +153,12 @@ namespace ralrovio {
                 datas.Add(vBat1Datas);
             }
 
-            // With an empty array, or a device type not handled above, min_y and max_y keep their
-            // starting extremes and MaxX is 0.
+            // With no sample (an empty array, or a device type not handled above) the axes are
+            // those of the empty chart, 0..10.
+            if(min_y > max_y) {
+                min_y = 0;
+                max_y = 1;
+            }
             Datas = datas;
 
             MinX = 0;

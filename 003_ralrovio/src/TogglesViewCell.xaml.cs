@@ -75,6 +75,7 @@ namespace ralrovio
             {
                 foreach(ToggleVM toggleVM in ItemsSource)
                 {
+                    toggleVM.PropertyChanged -= SwitchVM_PropertyChanged;
                     toggleVM.PropertyChanged += SwitchVM_PropertyChanged;
 
                     StackLayout stack = new StackLayout()

@@ -273,7 +273,7 @@ namespace Android.Bluetooth
         /// <summary>
         /// SPB-LS over the serial link: `:RD0x0240,62` answers the 62-byte logger image; a setting
         /// is `:WR0x0A00,value`, `:WR0x0A01,address` and `:WR0x0900,14` (commit), each answered with
-        /// the value byte; the commit stores the value at its address (logger offset address - 73).
+        /// its own argument byte; the commit stores the value at its address (logger offset address - 73).
         /// </summary>
         internal byte[] Receive(byte[] bytes)
         {
@@ -318,7 +318,7 @@ namespace Android.Bluetooth
                 default:
                     return new byte[0];
             }
-            return new[] { registerValue };
+            return new[] { arg };
         }
     }
 }

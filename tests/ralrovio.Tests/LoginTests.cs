@@ -16,6 +16,8 @@ namespace ralrovio.Tests
                 ConnectTests.TapTile(app, "WDualB-E");
                 app.RunUntil(() => vm.IsWDualBEnterPasswordVisible);
                 app.Run(500);
+                // A rejected PIN is not kept as the device's PIN.
+                Assert.False(File.Exists(Path.Combine(AppHost.AppFolder, "Data", "devices_data.dat")));
 
                 var entry = Views.Find<LEntry>(app.State.loginView, e => e.StyleId == "ENTRY_pass_wdualb");
                 entry.Text = "1111";

@@ -118,6 +118,12 @@ namespace ralrovio.Tests
                 Assert.Equal(1, vm.LowBatteryWarnigVM.CurrState);
                 Assert.Equal(3, vm.EmoticonVM.CurrState);
                 Assert.Equal(0, vm.OverLoadWarnigVM.CurrState);
+
+                // Flag0 bit 2 alone: a 48 V system.
+                d1[3] = 0;
+                d1[4] = 1 << 2;
+                device.SetRecord(0, d0, d1);
+                app.RunUntil(() => app.State.GetDeviceSystemType() == SystemType.System48, 5);
             }
         }
 }

@@ -26,8 +26,15 @@ namespace ralrovio.Tests
                 var list = OpenSettings(app);
                 var row = Setting<DropDownSettingVM>(app, SettingsFactory.BATTERY1_VNIGHT);
                 Assert.Equal(1, row.SelItem.Id);
+                var requested = Rectangle.Zero;
+                app.State.selectorVM.OnShowContent += (s, r) => requested = r;
 
                 Views.TapCell(Views.CellOf(list, row));
+                // The panel holds the rows, the title and the paddings, counted once.
+                var selector = app.State.selectorView;
+                app.RunUntil(() => selector.Children.Count == 2 && selector.Children[1].Height > 0);
+                var padding = Views.Find<StackLayout>(selector.Children[1]).Padding.VerticalThickness;
+                Assert.Equal(requested.Height + app.State.selectorVM.LBL_title_height + padding, selector.Children[1].Height, 3);
                 Views.Choose(app, 3);
                 Assert.Equal(3, row.SelItem.Id);
 
@@ -70,6 +77,26 @@ namespace ralrovio.Tests
                 app.Run(300);
                 ConnectTests.Connect(app, "WDualB-E");
                 Assert.False(app.State.discoveryVM.IsPasswordMessageVisible);
+            }
+        }
+
+        [Fact]
+        public void APinOfZeroKeepsThePinAndStillSavesTheOtherSettings()
+        {
+            using (var app = new AppHost())
+            {
+                ConnectTests.Connect(app, "WDualB");
+                var device = AppHost.Device("00:80:E1:26:00:01");
+                var list = OpenSettings(app);
+                Views.TapCell(Views.CellOf(list, Setting<DropDownSettingVM>(app, SettingsFactory.BATTERY1_VNIGHT)));
+                Views.Choose(app, 3);
+                var entry = Views.Find<Entry>(((ViewCell)Views.CellOf(list, Setting<TextFieldSettingVM>(app, SettingsFactory.OTHERS_PASSWORD))).View);
+                entry.Text = "0000";
+                entry.SendCompleted();
+
+                SaveAndWait(app);
+                Assert.Equal(1234, device.Pin);
+                Assert.Equal(3, device.GetCharacteristic("0102")[10]);
             }
         }
 
@@ -126,6 +153,9 @@ namespace ralrovio.Tests
                 var device = AppHost.Device("00:80:E1:26:00:04");
                 var before = device.Logger.ToArray();
                 var list = OpenSettings(app);
+                // The charge voltage is bits 4-6 of Setup1 (@4: 0x25).
+                var chargeVoltage = app.State.settingsVM.Groups.SelectMany(g => g).OfType<DropDownSettingVM>().First(d => d.RefId == SettingsFactory.ID_BATT1_CHARGEVOLTAGE);
+                Assert.Equal(2, chargeVoltage.SelItem.Id);
 
                 var hours = app.State.settingsVM.Groups.SelectMany(g => g).OfType<LightHoursSettingVM>().First();
                 var view = ((ViewCell)Views.CellOf(list, hours)).View;

@@ -38,7 +38,7 @@ namespace ralrovio.Utils
                         else idx = fileEntries[i].LastIndexOf("/", StringComparison.Ordinal) + 1;
                         // idx is at least 0 because LastIndexOf's -1 plus one is 0; a path with no
                         // separator yields the whole string.
-                        if (idx >= 0 && idx < fileEntries[i].Length - 1)
+                        if (idx >= 0 && idx < fileEntries[i].Length)
                         {
                             string f = fileEntries[i].Substring(idx);
                             file_entries[i] = f;
@@ -456,7 +456,7 @@ namespace ralrovio.Utils
                         int idx = fileEntries[i].LastIndexOf("/", StringComparison.Ordinal) + 1;
                         // idx is always at least 0, so only the length check guards Substring
                         // here.
-                        if (idx < fileEntries[i].Length - 1)
+                        if (idx < fileEntries[i].Length)
                         {
                             string f = fileEntries[i].Substring(idx);
                             file_entries[i] = f;

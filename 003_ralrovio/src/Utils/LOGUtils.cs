@@ -21,7 +21,7 @@ namespace ralrovio.Utils
         /// </summary>
         public static void Log(string _TAG, string _msg, int _magnitude = 0, bool bLog = true)
         {
-            LOG log = new LOG { Time = DateTime.Now.ToString("MM/dd/yyyy hh:mm:ss.fff"), TAG = _TAG, Msg = _msg, Magnitude = _magnitude };
+            LOG log = new LOG { Time = DateTime.Now.ToString("MM/dd/yyyy HH:mm:ss.fff"), TAG = _TAG, Msg = _msg, Magnitude = _magnitude };
 
             log.LogColor = GetColorFromMag(log.Magnitude);
 
@@ -182,7 +182,8 @@ namespace ralrovio.Utils
         {
             string[] existinf_file = FileSystemUtils.GetFileListInDirectory(AppDef.ROOT_SPECIALFOLDER, AppDef.LOG_FOLDER_NAME);
             // Sorted oldest first, so deleting the first Length-5 entries keeps the five newest.
-            Array.Sort(existinf_file, StringComparer.InvariantCulture);
+            if (existinf_file != null)
+                Array.Sort(existinf_file, StringComparer.InvariantCulture);
 
             if (existinf_file != null && existinf_file.Length >= 5)
             {
