@@ -86,7 +86,6 @@ namespace ralrovio
             if (!Monitor.IsEntered(csQueueAccess))
             {
                 Monitor.Enter(csQueueAccess);
-                bLocked = true;
             }
         }
 
@@ -97,8 +96,7 @@ namespace ralrovio
             {
                 Monitor.Exit(csQueueAccess);
             }
-            // Cleared even when nothing was held, so an extra Unlock does nothing.
-            bLocked = false;
+            // An extra Unlock, with nothing held, does nothing.
         }
 
         #endregion
@@ -108,7 +106,6 @@ namespace ralrovio
 
         private List<T> queue;              // List containing queue elements
         private Action<T> onRemoveCallback; // Callback when an element is removed
-        private bool bLocked;               // true if csQueueAccess is locked
                 
         #endregion
 
@@ -118,7 +115,6 @@ namespace ralrovio
         // Constructor
         public Queue(Action<T> _onRemoveCallback)
         {
-            bLocked = false;
             onRemoveCallback = _onRemoveCallback;
             csQueueAccess = new object();  // Critical section access
             queue = new List<T>();         
