@@ -17,13 +17,7 @@ namespace BLE
         /// <summary>
         /// Dual mode. ble and classic supported 
         /// </summary>
-        Dual,
-        // Names the app uses for the same versions
-        BLE = LowEnergy,
-        BTv4 = LowEnergy,
-        ClassicBT = Classic,
-        BTv2 = Classic,
-        CryptoBLE = Classic
+        Dual
     }
 
     /// <summary>
@@ -127,8 +121,7 @@ namespace BLE
         /// <summary>
         /// Device state is unknown. This is usually the initial state.
         /// </summary>
-        Unknown,
-        Enabled = On
+        Unknown
     }
 
     /// <summary>
@@ -147,8 +140,6 @@ namespace BLE
         /// <summary>
         /// Unknown
         /// </summary>
-        Unknown,
-        Enabled = On,
-        Disabled = Off
+        Unknown
     }
 }

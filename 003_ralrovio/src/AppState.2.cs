@@ -509,7 +509,7 @@ namespace ralrovio
                     {
                         // Chunks are taken oldest first, unlike BLE_Read, which takes the newest.
                         var rec_val = ReceivedDatas[0];
-                        if ((GetConnectedBluetoothType() == BluetoothVersion.BLE) && (rec_val.charact != null) && (rec_val.data != null))
+                        if ((GetConnectedBluetoothType() == BluetoothVersion.LowEnergy) && (rec_val.charact != null) && (rec_val.data != null))
                         {
                             ret = ErrorCode.Success;
                             data = rec_val.data;
@@ -651,7 +651,7 @@ namespace ralrovio
             {
                 LOGUtils.Log(TAG, "ReceivedData - null values", AppDef.VerbE, AppDef.LogBLE_State);
             }
-            else if ((e.dev.BTVersion == BluetoothVersion.BLE) && (e.charact == null))
+            else if ((e.dev.BTVersion == BluetoothVersion.LowEnergy) && (e.charact == null))
             {
                 LOGUtils.Log(TAG, "ReceivedData - unknown charact values", AppDef.VerbE, AppDef.LogBLE_State);
             }
@@ -673,11 +673,11 @@ namespace ralrovio
         private void BTManager_DeviceLocationStateChanged(object sender, DeviceLocationState e)
         {
             // Both branches are empty. Only the new state is logged and stored.
-            if ((e == DeviceLocationState.Enabled) && (devLocationState == DeviceLocationState.Disabled))
+            if ((e == DeviceLocationState.On) && (devLocationState == DeviceLocationState.Off))
             {
                 // re-start scanning
             }
-            else if ((e == DeviceLocationState.Disabled) && (devLocationState == DeviceLocationState.Enabled))
+            else if ((e == DeviceLocationState.Off) && (devLocationState == DeviceLocationState.On))
             {
                 // warn user to restart localization
             }

@@ -248,7 +248,7 @@ namespace ralrovio
                 bleState = BLEState.Connecting;
                 // Prepare characteristics
                 pelsalia_characteristics = null;
-                BluetoothVersion bleversion = BluetoothVersion.BLE;
+                BluetoothVersion bleversion = BluetoothVersion.LowEnergy;
                 bool bClassicBT = false;
                 // WDualB, WDualB_E and an unknown device type share the eight-entry table.
                 if (device.DeviceType == PELSALIADeviceType.Unknown || device.DeviceType == PELSALIADeviceType.WDualB || device.DeviceType == PELSALIADeviceType.WDualB_E)
@@ -290,7 +290,7 @@ namespace ralrovio
                     // SPB_LS uses classic Bluetooth, so no GATT characteristics are declared and
                     // Connect_BT is used below.
                     pelsalia_characteristics = null;
-                    bleversion = BluetoothVersion.ClassicBT;
+                    bleversion = BluetoothVersion.Classic;
                     bClassicBT = true;
                 }
 
@@ -298,7 +298,7 @@ namespace ralrovio
 
                 bool ret = false;
                 // Connect BLE
-                if (bleversion == BluetoothVersion.BLE)
+                if (bleversion == BluetoothVersion.LowEnergy)
                 {
                     // Two services are requested: the device's own service and the standard
                     // Generic Access service (0x1800), whose 2a00 characteristic is the device

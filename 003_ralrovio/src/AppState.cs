@@ -382,7 +382,7 @@ namespace ralrovio
             bool ble_ok = ble_ready;
             //Ios bug fix.
             //the ble state notification in some ios device didnt fire when starting the app.
-            if (Device.RuntimePlatform == Device.iOS && devBluetoothState == DeviceBluetoothState.Enabled)
+            if (Device.RuntimePlatform == Device.iOS && devBluetoothState == DeviceBluetoothState.On)
             {
                 ble_ok = true;
             }
@@ -462,19 +462,19 @@ namespace ralrovio
 
             if (AppDef.SIMULATE_BUG_53)
             {
-                BLEDevice ble_device = new BLEDevice("WDualB", "mymac", BluetoothVersion.BTv4, false, false);
+                BLEDevice ble_device = new BLEDevice("WDualB", "mymac", BluetoothVersion.LowEnergy, false, false);
                 PELSALIADevice pelsalia_device = new PELSALIADevice(ble_device);
                 devices.Add(pelsalia_device);
             }
             else if (AppDef.SIMULATE_BUG_58)
             {
-                BLEDevice ble_device = new BLEDevice("SPB-LS", "mymac", BluetoothVersion.BTv2, false, false);
+                BLEDevice ble_device = new BLEDevice("SPB-LS", "mymac", BluetoothVersion.Classic, false, false);
                 PELSALIADevice pelsalia_device = new PELSALIADevice(ble_device);
                 devices.Add(pelsalia_device);
             }
             else
             {
-                BLEDevice ble_device = new BLEDevice("SPB20", "mymac", BluetoothVersion.BTv4, false, false);
+                BLEDevice ble_device = new BLEDevice("SPB20", "mymac", BluetoothVersion.LowEnergy, false, false);
                 PELSALIADevice pelsalia_device = new PELSALIADevice(ble_device);
                 devices.Add(pelsalia_device);
             }
@@ -610,7 +610,7 @@ namespace ralrovio
                 {
                     ret = ErrorCode.BLEPermissionNeeded;
                 }
-                else if (devLocationState != DeviceLocationState.Enabled)
+                else if (devLocationState != DeviceLocationState.On)
                 {
                     ret = ErrorCode.BLELocationDisabled;
                     LOGUtils.Log(TAG, "Start Scan - location disabled", AppDef.VerbI, AppDef.LogBLE_State);
@@ -621,7 +621,7 @@ namespace ralrovio
             if (ret == ErrorCode.Unknown)
             {
                 // check bluetooth
-                if (devBluetoothState != DeviceBluetoothState.Enabled)
+                if (devBluetoothState != DeviceBluetoothState.On)
                 {
                     ret = ErrorCode.BLEBlueoothDisabled;
                     LOGUtils.Log(TAG,"Start Scan - bluetooth disabled", AppDef.VerbI,AppDef.LogBLE_State);
@@ -985,7 +985,7 @@ namespace ralrovio
                 }
 
                 //Checks if version can be connected or not. (Bug 90)
-                if (ConnectedDevice.BTVersion == BluetoothVersion.BTv4)
+                if (ConnectedDevice.BTVersion == BluetoothVersion.LowEnergy)
                 {
                     string access_gen = null;
                     (ErrorCode lret, string generic_access_dev_name) = await BLE_GetGenericAccessName();

@@ -1124,9 +1124,9 @@ namespace ralrovio
             }
             if (ConnectedDevice.DeviceType == PELSALIADeviceType.SPB_LS)
             {
-                return BLE.BluetoothVersion.CryptoBLE;
+                return BLE.BluetoothVersion.Classic;
             }
-            return BLE.BluetoothVersion.BLE;
+            return BLE.BluetoothVersion.LowEnergy;
         }
         public string GetConnectedDeviceMAC()
         {
