@@ -148,7 +148,7 @@ namespace BLE.Droid
 
             // On API 26 and later a scan needs location services switched on, so their changes are
             // passed to the app as well.
-            if ((int)Android.OS.Build.VERSION.SdkInt >= 26)
+            if (Build.VERSION.SdkInt >= BuildVersionCodes.O)
             {
                 LocationStateChange_BroadcastReceiver LocationStateReceiver = new LocationStateChange_BroadcastReceiver();
                 LocationStateReceiver.OnLocationStateChanged += () =>
@@ -220,7 +220,7 @@ namespace BLE.Droid
             if (!BluetoothAdapter.DefaultAdapter.IsEnabled)
                 return 1;
             // check Android 8 location state
-            if ((int)Android.OS.Build.VERSION.SdkInt >= 26)
+            if (Build.VERSION.SdkInt >= BuildVersionCodes.O)
             {
                 // Return codes: -1 means no adapter or no LE scanner, 1 means Bluetooth is off, 2
                 // means the GPS provider is off on API 26 and later.
@@ -229,7 +229,7 @@ namespace BLE.Droid
             }
             // clear availbale device list
             if (BT_AvailableDevices == null)
-                BT_AvailableDevices = new System.Collections.Generic.List<BluetoothDevice>();
+                BT_AvailableDevices = new List<BluetoothDevice>();
             // Clearing the list makes every device found again by this scan count as new and raise
             // BT_DeviceFound again.
             BT_AvailableDevices.Clear();
@@ -243,11 +243,11 @@ namespace BLE.Droid
                 return -1;
             // start scan for low energy devices
             //  create scan settings
-            Android.Bluetooth.LE.ScanSettings.Builder builder = new Android.Bluetooth.LE.ScanSettings.Builder();
-            builder.SetScanMode(Android.Bluetooth.LE.ScanMode.LowLatency);
-            Android.Bluetooth.LE.ScanSettings settings = builder.Build();
+            ScanSettings.Builder builder = new ScanSettings.Builder();
+            builder.SetScanMode(ScanMode.LowLatency);
+            ScanSettings settings = builder.Build();
 
-            List<Android.Bluetooth.LE.ScanFilter> filterSettings = new List<Android.Bluetooth.LE.ScanFilter>();
+            List<ScanFilter> filterSettings = new List<ScanFilter>();
             // With no service UUIDs an empty filter list is passed and every LE advertisement is
             // reported. Each UUID string must be in a form ParcelUuid.FromString can parse, or it
             // throws.
@@ -256,9 +256,9 @@ namespace BLE.Droid
                 foreach (var s in services)
                 {
                     //  create scan filters
-                    Android.Bluetooth.LE.ScanFilter.Builder filterBuilder = new Android.Bluetooth.LE.ScanFilter.Builder();
-                    filterBuilder.SetServiceUuid(Android.OS.ParcelUuid.FromString(s));
-                    Android.Bluetooth.LE.ScanFilter filter = filterBuilder.Build();
+                    ScanFilter.Builder filterBuilder = new ScanFilter.Builder();
+                    filterBuilder.SetServiceUuid(ParcelUuid.FromString(s));
+                    ScanFilter filter = filterBuilder.Build();
                     filterSettings.Add(filter);
                 }
             }
@@ -610,7 +610,7 @@ namespace BLE.Droid
                 logger("BLE_OnConnectionStateChange Connected to GATT server.");
                 // Connected only means the GATT link is up. Ready is set later, once the services
                 // are discovered and cached.
-                state = state = BTState.Connected;
+                state = BTState.Connected;
                 if (this.BLEDevice == null)
                 {
                     logger("BLE_OnConnectionStateChange BLEDevice is null.");
@@ -693,7 +693,7 @@ namespace BLE.Droid
             // GetCharacteristic searches this cache, so reads and writes only reach those
             // services.
             if (BLE_gattServices == null)
-                BLE_gattServices = new System.Collections.Generic.List<BluetoothGattService>();
+                BLE_gattServices = new List<BluetoothGattService>();
             BLE_gattServices.Clear();
             if (status == GattStatus.Success)
             {
@@ -900,12 +900,11 @@ namespace BLE.Droid
         #region Android Location
         public DeviceBluetoothState GetDeviceBluetoothState()
         {
-            var state = GetBluetoothStateFromAdapter();
-            return state;
+            return GetBluetoothStateFromAdapter();
         }
         public DeviceLocationState GetDeviceLocationState()
         {
-            if ((int)Android.OS.Build.VERSION.SdkInt >= 26)
+            if (Build.VERSION.SdkInt >= BuildVersionCodes.O)
             {
                 bool _state = CheckLocationServiceEnabled();
                 return _state ? DeviceLocationState.On : DeviceLocationState.Off;

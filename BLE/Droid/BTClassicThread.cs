@@ -26,9 +26,9 @@ namespace BLE.Droid
             this.socket = socket;
             this.handler = handler;
 
-            // Sets the Java thread priority to its maximum value, 10, so polling reads are
-            // scheduled ahead of normal threads.
-            Priority = 10;
+            // Sets the Java thread priority to its maximum, so polling reads are scheduled ahead of
+            // normal threads.
+            Priority = MaxPriority;
 
             Stream tempIn = null;
             Stream tempOut = null;

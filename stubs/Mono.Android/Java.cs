@@ -39,6 +39,8 @@ namespace Java.Lang
     /// <summary>A java.lang.Thread on a .NET thread: Start runs Run on it.</summary>
     public class Thread
     {
+        public const int MaxPriority = 10;
+
         System.Threading.Thread thread;
         volatile bool interrupted;
 
