@@ -33,7 +33,6 @@ namespace LTest
     AspectFill,        // 이미지 비율 고려하지 않고 꽉차게
     Fill, // 가로세로 비율을 무시하고 그림의 좌측상단 1/3에서 가운데를 구하여 가로 또는 세로에서 클리핑 해서 컨트롤에 꽉차게
     None,              // the frame at its own size, centred
-    Uniform = AspectFit,
   }
 
   public enum StrokeCap
@@ -45,9 +44,8 @@ namespace LTest
 
   public enum TriangleType
   {
-    LiyedDown = 0,
+    Down = 0,
     Standing,
-    Down = LiyedDown,
   }
 
   // http://www.fantom-xp.com/tools/roundedcorners.php
@@ -59,9 +57,6 @@ namespace LTest
     CircleBoth,
     CircleLeft,
     CircleRight,
-    All = CornerValue,
-    Round = CircleBoth,
-    Rounded = HalfHeightCorner,
   }
 
   public enum MultistateShapeType
@@ -95,10 +90,8 @@ namespace LTest
   /// </summary>
   public enum LSwitchType
   {
-    Square = 0,
-    Circle,
-    Switch = Circle,
-    CheckBox = Square,
+    CheckBox = 0,
+    Switch,
   }
 
 
@@ -117,8 +110,6 @@ namespace LTest
     UpOutside,
     UpInside,
     LongPress,
-    UPINSIDE = UpInside,
-    TouchEnded = UpInside,
   }
 
   public enum GaugeEvent

@@ -125,7 +125,7 @@ namespace ralrovio
             if (e == null)
                 return;
 
-            if (e.evt == MultiStateEvent.UPINSIDE)
+            if (e.evt == MultiStateEvent.UpInside)
                 foreach (LightHourVM mltDesc in ItemsSource)
                 {
                     // Shapes and items are matched by RefId, so the first item with that RefId

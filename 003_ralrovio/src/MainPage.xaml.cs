@@ -59,7 +59,7 @@ namespace ralrovio
 
             // Only the end of a touch counts; other touch events on the same control are ignored
             // so one tap switches view once.
-            if ((int)e.evt != (int)MultiStateEvent.TouchEnded)
+            if (e.evt != MultiStateEvent.UpInside)
                 return;
 
             if ((int)e.id == 0)
@@ -208,7 +208,7 @@ namespace ralrovio
 
             if (sender == null) return;
 
-            if ((int)e.evt != (int)MultiStateEvent.TouchEnded)
+            if (e.evt != MultiStateEvent.UpInside)
                 return;
 
             AppState.State.StartScan();
