@@ -151,7 +151,7 @@ namespace LTest
 
             SetupDefault();
 
-            GestureDetected += LineChart_GestureDetected;
+            GestureDetected += FaderBalanceChart_GestureDetected;
 
             drawLimitedValue = true;
             
@@ -288,7 +288,7 @@ namespace LTest
         }
 
 
-        void LineChart_GestureDetected(object sender, GestureEventArgs e)
+        void FaderBalanceChart_GestureDetected(object sender, GestureEventArgs e)
         {
 
 			if (canvasView == null)
@@ -350,13 +350,13 @@ namespace LTest
                 mLastTouchX = 0;
 
             if (mLastTouchX > canvasView.CanvasSize.Width)
-                mLastTouchX = (float)canvasView.CanvasSize.Width;
+                mLastTouchX = canvasView.CanvasSize.Width;
 
             if (mLastTouchY < 0)
                 mLastTouchY = 0;
 
             if (mLastTouchY > canvasView.CanvasSize.Height)
-                mLastTouchY = (float)canvasView.CanvasSize.Height;
+                mLastTouchY = canvasView.CanvasSize.Height;
         }
 
 
@@ -374,7 +374,7 @@ namespace LTest
 			if (BalancePoints == null)
                 return;
 
-            float h = (float)canvasView.CanvasSize.Height;
+            float h = canvasView.CanvasSize.Height;
 
             for (int i = 0; i < BalancePoints.Length; i++)
             {
@@ -414,7 +414,7 @@ namespace LTest
                 return;
 
 
-            float w = (float)canvasView.CanvasSize.Width;
+            float w = canvasView.CanvasSize.Width;
 
             for (int i = 0; i < FaderPoints.Length; i++)
             {

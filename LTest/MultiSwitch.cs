@@ -126,12 +126,12 @@ namespace LTest
 
             Content = canvasView;
 
-            this.GestureDetected += SwitchLabel_GestureDetected;
+            this.GestureDetected += MultiSwitch_GestureDetected;
 
             SwitchType = "circle";
         }
 
-        void SwitchLabel_GestureDetected(object sender, GestureEventArgs e)
+        void MultiSwitch_GestureDetected(object sender, GestureEventArgs e)
         {
             // Selection happens on release, not on touch down.
             if (e.evt == GestureEvent.UpInside || e.evt == GestureEvent.PanEnded)
@@ -139,7 +139,7 @@ namespace LTest
                 // Hit testing uses the view's Width in layout units, while drawing uses info.Width
                 // in pixels; both give the same fractions. Example: Width 300 and NStates 3 give
                 // segments of 100, so X 150 selects position 1.
-                var width = (canvasView.Width / (float)NStates);
+                var width = (canvasView.Width / NStates);
 
                 for (var i = 0; i < this.NStates; i++)
                 {
@@ -189,7 +189,7 @@ namespace LTest
                 {
                     // Segment width in pixels. Example: 300 px wide with 3 states gives 100 px, so
                     // position 1 spans 100..200.
-                    var width = (float)info.Width / (float)NStates;
+                    var width = (float)info.Width / NStates;
 
                     for (var i = 0; i < NStates; i++)
                     {
