@@ -446,7 +446,7 @@ namespace ralrovio
                     ShowMessageView(true, Messages.Title, Messages.LocationOff, Messages.Ok, null, null, null, true);
                     return;
                 }
-                if (ret == ErrorCode.BLEBlueoothDisabled)
+                if (ret == ErrorCode.BLEBluetoothDisabled)
                 {
                     ShowMessageView(true, Messages.Title, Messages.BluetoothOff, Messages.Ok, null, null, null, true);
                     return;
@@ -623,7 +623,7 @@ namespace ralrovio
                 // check bluetooth
                 if (devBluetoothState != DeviceBluetoothState.On)
                 {
-                    ret = ErrorCode.BLEBlueoothDisabled;
+                    ret = ErrorCode.BLEBluetoothDisabled;
                     LOGUtils.Log(TAG,"Start Scan - bluetooth disabled", AppDef.VerbI,AppDef.LogBLE_State);
                 }
                 else
@@ -638,7 +638,7 @@ namespace ralrovio
 
                         if (ble_ret == 1)
                         {
-                            ret = ErrorCode.BLEBlueoothDisabled;
+                            ret = ErrorCode.BLEBluetoothDisabled;
                         }
                         else if (ble_ret == 2)
                         {
@@ -685,7 +685,7 @@ namespace ralrovio
                     ShowMessageView(true, Messages.Title, Messages.LocationOff, Messages.Ok, null, null, null, true);
                     return;
                 }
-                if (ret == ErrorCode.BLEBlueoothDisabled)
+                if (ret == ErrorCode.BLEBluetoothDisabled)
                 {
                     ShowMessageView(true, Messages.Title, Messages.BluetoothOff, Messages.Ok, null, null, null, true);
                     return;

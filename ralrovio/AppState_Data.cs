@@ -170,7 +170,7 @@ namespace ralrovio
             if (file_data == null || file_data.Length == 0 || (file_data.Length % 14) != 0)
                 goto end;
 
-            int data_count = (int)(file_data.Length / 14);
+            int data_count = file_data.Length / 14;
             if (data_count == 0)
                 goto end;
 
@@ -244,7 +244,7 @@ namespace ralrovio
                     }
                     if (dt == null || dt.Length == 0 || (dt.Length % 14) != 0)
                         goto done;
-                    int sim_count = (int)(dt.Length / 14);
+                    int sim_count = dt.Length / 14;
                     if (sim_count == 0)
                         goto done;
                     datas = new StatisticalData[sim_count];

@@ -250,7 +250,7 @@ namespace ralrovio
             if (this.GetConnectedDeviceType() == PELSALIADeviceType.SPB_LS)
             {
                 String FIRST_T_SENSOR_TEMPERATURE_STRING  = ">55°C";
-                String ERROR_T_SEBSOR_TEMPERATURE_STRING  = "Err-NTC";
+                String ERROR_T_SENSOR_TEMPERATURE_STRING  = "Err-NTC";
 
                 // one range per 4 NTC steps, starting at 17
                 String[] temperatureRanges = {
@@ -280,7 +280,7 @@ namespace ralrovio
                 // TBat is the raw NTC reading, not degrees: readings below 17 show the hottest
                 // label and readings above 119 show the sensor error label.
                 if (ConnectedDevice.Data.TBat < 17) { return FIRST_T_SENSOR_TEMPERATURE_STRING; }
-                if (ConnectedDevice.Data.TBat > 119) { return ERROR_T_SEBSOR_TEMPERATURE_STRING; }
+                if (ConnectedDevice.Data.TBat > 119) { return ERROR_T_SENSOR_TEMPERATURE_STRING; }
 
                 // Each label covers 4 raw steps, so 17..20 gives index 0, 21..24 gives index 1,
                 // and 97..100 gives index 20. Readings 101..119 give an index past the table and
@@ -442,10 +442,10 @@ namespace ralrovio
 
             // Flows below 0.1 A count as no flow, which keeps sensor noise from animating the flow
             // indicators.
-            return GetProdToConsCurrrentValue() >= 0.1;
+            return GetProdToConsCurrentValue() >= 0.1;
         }
 
-        public float GetProdToConsCurrrentValue()
+        public float GetProdToConsCurrentValue()
         {
             if (ConnectedDevice == null)
                 return 0F;
@@ -482,7 +482,7 @@ namespace ralrovio
             return (ConnectedDevice.GetConvertedICharge() - ConnectedDevice.GetConvertedILoad()) >= 0.1;
         }
 
-        public float GetProdToBatt1CurrrentValue()
+        public float GetProdToBatt1CurrentValue()
         {
             if (ConnectedDevice == null)
                 return 0F;
@@ -528,7 +528,7 @@ namespace ralrovio
             return (ConnectedDevice.GetConvertedICharge() - ConnectedDevice.GetConvertedILoad()) >= 0.1;
         }
 
-        public float GetProdToBatt2CurrrentValue()
+        public float GetProdToBatt2CurrentValue()
         {
             if (ConnectedDevice == null)
                 return 0F;
@@ -560,7 +560,7 @@ namespace ralrovio
             return (ConnectedDevice.GetConvertedILoad() - ConnectedDevice.GetConvertedICharge()) >= 0.1;
         }
 
-        public float GetBatt1ToConsCurrrentValue()
+        public float GetBatt1ToConsCurrentValue()
         {
             if (ConnectedDevice == null)
                 return 0F;

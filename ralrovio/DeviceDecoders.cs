@@ -890,7 +890,7 @@ namespace ralrovio
             {
                 // This clears bits 0 to 2 and then ORs in the new h1. The masks of the other
                 // fields move up by 3 bits each.
-                bytes = (ulong)((bytes & 0xFFFFFFFFFFFFFFF8) | value);
+                bytes = (bytes & 0xFFFFFFFFFFFFFFF8) | value;
             }
         }
         public byte h2
@@ -905,7 +905,7 @@ namespace ralrovio
                 // 5 bits of the count, so from h12 onward (shift 33 and up) an int shift would
                 // land in the wrong place. h11 also spans bits 30 to 32, across the 32-bit
                 // boundary.
-                bytes = (ulong)((bytes & 0xFFFFFFFFFFFFFFC7) | ((ulong)value << 3));
+                bytes = (bytes & 0xFFFFFFFFFFFFFFC7) | ((ulong)value << 3);
             }
         }
         public byte h3
@@ -916,7 +916,7 @@ namespace ralrovio
             }
             set
             {
-                bytes = (ulong)((bytes & 0xFFFFFFFFFFFFFE3F) | ((ulong)value << 6));
+                bytes = (bytes & 0xFFFFFFFFFFFFFE3F) | ((ulong)value << 6);
             }
         }
         public byte h4
@@ -927,7 +927,7 @@ namespace ralrovio
             }
             set
             {
-                bytes = (ulong)((bytes & 0xFFFFFFFFFFFFF1FF) | ((ulong)value << 9));
+                bytes = (bytes & 0xFFFFFFFFFFFFF1FF) | ((ulong)value << 9);
             }
         }
         public byte h5
@@ -938,7 +938,7 @@ namespace ralrovio
             }
             set
             {
-                bytes = (ulong)((bytes & 0xFFFFFFFFFFFF8FFF) | ((ulong)value << 12));
+                bytes = (bytes & 0xFFFFFFFFFFFF8FFF) | ((ulong)value << 12);
             }
         }
         public byte h6
@@ -949,7 +949,7 @@ namespace ralrovio
             }
             set
             {
-                bytes = (ulong)((bytes & 0xFFFFFFFFFFFC7FFF) | ((ulong)value << 15));
+                bytes = (bytes & 0xFFFFFFFFFFFC7FFF) | ((ulong)value << 15);
             }
         }
         public byte h7
@@ -960,7 +960,7 @@ namespace ralrovio
             }
             set
             {
-                bytes = (ulong)((bytes & 0xFFFFFFFFFFE3FFFF) | ((ulong)value << 18));
+                bytes = (bytes & 0xFFFFFFFFFFE3FFFF) | ((ulong)value << 18);
             }
         }
         public byte h8
@@ -971,7 +971,7 @@ namespace ralrovio
             }
             set
             {
-                bytes = (ulong)((bytes & 0xFFFFFFFFFF1FFFFF) | ((ulong)value << 21));
+                bytes = (bytes & 0xFFFFFFFFFF1FFFFF) | ((ulong)value << 21);
             }
         }
         public byte h9
@@ -982,7 +982,7 @@ namespace ralrovio
             }
             set
             {
-                bytes = (ulong)((bytes & 0xFFFFFFFFF8FFFFFF) | ((ulong)value << 24));
+                bytes = (bytes & 0xFFFFFFFFF8FFFFFF) | ((ulong)value << 24);
             }
         }
         public byte h10
@@ -993,7 +993,7 @@ namespace ralrovio
             }
             set
             {
-                bytes = (ulong)((bytes & 0xFFFFFFFFC7FFFFFF) | ((ulong)value << 27));
+                bytes = (bytes & 0xFFFFFFFFC7FFFFFF) | ((ulong)value << 27);
             }
         }
         public byte h11
@@ -1006,7 +1006,7 @@ namespace ralrovio
             {
                 // h11 covers bits 30 to 32, so its mask clears bits in both 32-bit halves:
                 // 0xFFFFFFFE3FFFFFFF.
-                bytes = (ulong)((bytes & 0xFFFFFFFE3FFFFFFF) | ((ulong)value << 30));
+                bytes = (bytes & 0xFFFFFFFE3FFFFFFF) | ((ulong)value << 30);
             }
         }
         public byte h12
@@ -1017,7 +1017,7 @@ namespace ralrovio
             }
             set
             {
-                bytes = (ulong)((bytes & 0xFFFFFFF1FFFFFFFF) | ((ulong)value << 33));
+                bytes = (bytes & 0xFFFFFFF1FFFFFFFF) | ((ulong)value << 33);
             }
         }
         public byte h13
@@ -1028,7 +1028,7 @@ namespace ralrovio
             }
             set
             {
-                bytes = (ulong)((bytes & 0xFFFFFF8FFFFFFFFF) | ((ulong)value << 36));
+                bytes = (bytes & 0xFFFFFF8FFFFFFFFF) | ((ulong)value << 36);
             }
         }
         public byte h14
@@ -1039,7 +1039,7 @@ namespace ralrovio
             }
             set
             {
-                bytes = (ulong)((bytes & 0xFFFFFC7FFFFFFFFF) | ((ulong)value << 39));
+                bytes = (bytes & 0xFFFFFC7FFFFFFFFF) | ((ulong)value << 39);
             }
         }
         public byte h15
@@ -1050,7 +1050,7 @@ namespace ralrovio
             }
             set
             {
-                bytes = (ulong)((bytes & 0xFFFFE3FFFFFFFFFF) | ((ulong)value << 42));
+                bytes = (bytes & 0xFFFFE3FFFFFFFFFF) | ((ulong)value << 42);
             }
         }
         public byte h16
@@ -1061,7 +1061,7 @@ namespace ralrovio
             }
             set
             {
-                bytes = (ulong)((bytes & 0xFFFF1FFFFFFFFFFF) | ((ulong)value << 45));
+                bytes = (bytes & 0xFFFF1FFFFFFFFFFF) | ((ulong)value << 45);
             }
         }
 

@@ -58,7 +58,7 @@ namespace ralrovio
                 rowDefinitions.Add(new RowDefinition() { Height = GridLength.Star });
                 this.RowDefinitions = rowDefinitions;
 
-                int i3 = 0;
+                int column = 0;
                 foreach (LightHourVM mltDesc in ItemsSource)
                 {
                     // Lets a later CurrState change on the item reach its shape without rebuilding
@@ -108,10 +108,10 @@ namespace ralrovio
                     };
                     stk.Children.Add(label);
 
-                    // The child goes into column i3, which must stay in step with the column
+                    // The child goes into the next column, which must stay in step with the column
                     // definitions created above.
-                    this.Children.Add(stk, i3, 0);
-                    i3++;
+                    this.Children.Add(stk, column, 0);
+                    column++;
                 }
             }
 

@@ -62,16 +62,16 @@ namespace ralrovio
             if (e.evt != MultiStateEvent.UpInside)
                 return;
 
-            if ((int)e.id == 0)
+            if (e.id == 0)
                 AppState.State.ShowView(PageCode.Discovery);
 
-            if ((int)e.id == 1)
+            if (e.id == 1)
                 AppState.State.ShowView(PageCode.Realtime);
 
-            if ((int)e.id == 2)
+            if (e.id == 2)
                 AppState.State.ShowView(PageCode.Statistical);
 
-            if ((int)e.id == 3)
+            if (e.id == 3)
                 AppState.State.ShowView(PageCode.Settings);
         }
 

@@ -157,22 +157,22 @@ namespace ralrovio
 
         public string ProdToConsCurrentValueTxt
         {
-            get { return $"{AppState.State.GetProdToConsCurrrentValue():F1} A"; }
+            get { return $"{AppState.State.GetProdToConsCurrentValue():F1} A"; }
         }
 
         public string ProdToBatt2CurrentValueTxt
         {
-            get { return $"{AppState.State.GetProdToBatt2CurrrentValue():F1} A"; }
+            get { return $"{AppState.State.GetProdToBatt2CurrentValue():F1} A"; }
         }
 
         public string ProdToBatt1CurrentValueTxt
         {
-            get { return $"{AppState.State.GetProdToBatt1CurrrentValue():F1} A"; }
+            get { return $"{AppState.State.GetProdToBatt1CurrentValue():F1} A"; }
         }
 
         public string Batt1ToConsCurrentValueTxt
         {
-            get { return $"{AppState.State.GetBatt1ToConsCurrrentValue():F1} A"; }
+            get { return $"{AppState.State.GetBatt1ToConsCurrentValue():F1} A"; }
         }
 
         //// EMOTICON
@@ -278,10 +278,10 @@ namespace ralrovio
         // Emoticon Multistates VM
 
         public MultistateVM EmoticonVM;
-        public MultistateVM LowBatteryWarnigVM;
-        public MultistateVM OverTempWarnigVM;
-        public MultistateVM OverVoltWarnigVM;
-        public MultistateVM OverLoadWarnigVM;
+        public MultistateVM LowBatteryWarningVM;
+        public MultistateVM OverTempWarningVM;
+        public MultistateVM OverVoltWarningVM;
+        public MultistateVM OverLoadWarningVM;
 
         //// WARNING 
 
@@ -343,10 +343,10 @@ namespace ralrovio
             // These are recreated on every rebuild, so any reference held from an earlier
             // MultistatesVM row stops receiving state updates.
             EmoticonVM = new MultistateVM(0, "smiles_4.png", 4, 0, StretchMode.None, false);
-            LowBatteryWarnigVM = new MultistateVM(1, "warning_lowbatt_2.png", 2, 0, StretchMode.None, false);
-            OverTempWarnigVM = new MultistateVM(2, "warning_overtemp_2.png", 2, 0, StretchMode.None, false);
-            OverLoadWarnigVM = new MultistateVM(3, "warning_overload_2.png", 2, 0, StretchMode.None, false);
-            OverVoltWarnigVM = new MultistateVM(4, "warning_overvolt_2.png", 2, 0, StretchMode.None, false);
+            LowBatteryWarningVM = new MultistateVM(1, "warning_lowbatt_2.png", 2, 0, StretchMode.None, false);
+            OverTempWarningVM = new MultistateVM(2, "warning_overtemp_2.png", 2, 0, StretchMode.None, false);
+            OverLoadWarningVM = new MultistateVM(3, "warning_overload_2.png", 2, 0, StretchMode.None, false);
+            OverVoltWarningVM = new MultistateVM(4, "warning_overvolt_2.png", 2, 0, StretchMode.None, false);
 
             switch (type)
             {
@@ -354,8 +354,8 @@ namespace ralrovio
                 case PELSALIADeviceType.Unknown:
                     {
                         CurrentValueList.Add(new MultistatesVM(
-                            new List<MultistateVM>() { EmoticonVM, LowBatteryWarnigVM, OverTempWarnigVM,
-                                                       OverLoadWarnigVM }));
+                            new List<MultistateVM>() { EmoticonVM, LowBatteryWarningVM, OverTempWarningVM,
+                                                       OverLoadWarningVM }));
                         CurrentValueList.Add(new ImgLblValUMVM(ListItemId.PRODUCTION_ID, "list_production.png"));
                         CurrentValueList.Add(new ImgLblValUMVM(ListItemId.CONSUMPTION_ID, "list_consumption.png"));
                         CurrentValueList.Add(new ImgLblValUMVM(ListItemId.BATTERY_OVERLOAD_COUNT_ID, "list_overload.png"));
@@ -368,7 +368,7 @@ namespace ralrovio
                 case PELSALIADeviceType.WDualB_E:
                     {
                         CurrentValueList.Add(new MultistatesVM(
-                            new List<MultistateVM>() { EmoticonVM, OverTempWarnigVM }));
+                            new List<MultistateVM>() { EmoticonVM, OverTempWarningVM }));
                         CurrentValueList.Add(new ImgLblValUMVM(ListItemId.PRODUCTION_ID, "list_production.png"));
                         CurrentValueList.Add(new ImgLblValUMVM(ListItemId.BATTERY_CYCLESCOUNT_ID, "list_cycles.png"));
                         CurrentValueList.Add(new ImgLblValUMVM(ListItemId.BATTERY_OVERTEMP_COUNT_ID, "list_overtemp.png"));
@@ -378,8 +378,8 @@ namespace ralrovio
                 case PELSALIADeviceType.SPB20:
                     {
                         CurrentValueList.Add(new MultistatesVM(
-                            new List<MultistateVM>() { EmoticonVM, LowBatteryWarnigVM, OverTempWarnigVM,
-                                                       OverLoadWarnigVM }));
+                            new List<MultistateVM>() { EmoticonVM, LowBatteryWarningVM, OverTempWarningVM,
+                                                       OverLoadWarningVM }));
                         CurrentValueList.Add(new ImgLblValUMVM(ListItemId.PRODUCTION_ID, "list_production.png"));
                         CurrentValueList.Add(new ImgLblValUMVM(ListItemId.CONSUMPTION_ID, "list_consumption.png"));
                         CurrentValueList.Add(new ImgLblValUMVM(ListItemId.SENSOR_ACTIVITY_ID, "list_sensoractivity.png"));
@@ -395,8 +395,8 @@ namespace ralrovio
                         // SPB_LS is the only model that shows the over-voltage warning and the
                         // battery energy and load-hours rows.
                         CurrentValueList.Add(new MultistatesVM(
-                            new List<MultistateVM>() { EmoticonVM, LowBatteryWarnigVM, OverVoltWarnigVM, OverTempWarnigVM,
-                                                       OverLoadWarnigVM }));
+                            new List<MultistateVM>() { EmoticonVM, LowBatteryWarningVM, OverVoltWarningVM, OverTempWarningVM,
+                                                       OverLoadWarningVM }));
                         CurrentValueList.Add(new ImgLblValUMVM(ListItemId.PRODUCTION_ID, "list_production.png"));
                         CurrentValueList.Add(new ImgLblValUMVM(ListItemId.CONSUMPTION_ID, "list_consumption.png"));
                         CurrentValueList.Add(new ImgLblValUMVM(ListItemId.BATTERY1_ID, "list_battery.png"));
@@ -572,12 +572,12 @@ namespace ralrovio
             // Either low or low-low battery raises the single warning icon. The sum is tested
             // against zero instead of being used directly, so the state stays within 0 or 1.
             int low_batt = AppState.State.IsInLowBattery() + AppState.State.IsInLowLowBattery();
-            LowBatteryWarnigVM.CurrState = (low_batt != 0) ? 1 : 0;
+            LowBatteryWarningVM.CurrState = (low_batt != 0) ? 1 : 0;
 
-            OverTempWarnigVM.CurrState = AppState.State.IsInOverTemp();
-            OverLoadWarnigVM.CurrState = AppState.State.IsInOverLoad();
+            OverTempWarningVM.CurrState = AppState.State.IsInOverTemp();
+            OverLoadWarningVM.CurrState = AppState.State.IsInOverLoad();
 
-            OverVoltWarnigVM.CurrState = AppState.State.IsInOverVolt();
+            OverVoltWarningVM.CurrState = AppState.State.IsInOverVolt();
 
             
             OnPropertyChanged("ConsumptionState");
@@ -628,17 +628,17 @@ namespace ralrovio
             if (EmoticonVM != null)
                 EmoticonVM.CurrState = 0;
  
-            if (LowBatteryWarnigVM != null)
-                LowBatteryWarnigVM.CurrState = 0;
+            if (LowBatteryWarningVM != null)
+                LowBatteryWarningVM.CurrState = 0;
 
-            if (OverTempWarnigVM != null)
-                OverTempWarnigVM.CurrState = 0;
+            if (OverTempWarningVM != null)
+                OverTempWarningVM.CurrState = 0;
 
-            if (OverLoadWarnigVM != null)
-                OverLoadWarnigVM.CurrState = 0;
+            if (OverLoadWarningVM != null)
+                OverLoadWarningVM.CurrState = 0;
 
-            if (OverVoltWarnigVM != null)
-                OverVoltWarnigVM.CurrState = 0;
+            if (OverVoltWarningVM != null)
+                OverVoltWarningVM.CurrState = 0;
         }
 
         /// <summary>

@@ -45,7 +45,7 @@ namespace ralrovio
         public static string BATTERY1_LOADMODE = "Load Mode";
         public static string BATTERY1_AUXMODE = "Aux Mode";
         public static string BATTERY1_VNIGHT = "Sunset Threshold PV Voltage";
-        public static string BATTERY1_THREASHOLDDARK = "Threshold Dark";
+        public static string BATTERY1_THRESHOLDDARK = "Threshold Dark";
         public static string BATTERY1_CHARGEVOLTAGE_FIXED = "Charge Voltage (fixed)";
         public static string BATTERY1_CHARGEVOLTAGE_25 = "Charge Voltage (25\u00B0C)";
         public static string BATTERY1_LIGHTHOURS = "Light Hours";
@@ -396,7 +396,7 @@ namespace ralrovio
                 for (int i = 0; i <= 15; i++)
                 {
                     // Raw counts 140..155: on 12 V id 0 gives 11.20 V and id 15 gives 12.40 V.
-                    float v = (float)(140 + i) * step;
+                    float v = (140 + i) * step;
                     l.Add(new SettingsSelectorItem(i, String.Format("{0:F2} V", v)));
                 }
             }
@@ -421,7 +421,7 @@ namespace ralrovio
                 for (int i = 1; i <= 3; i++)
                 {
                     // Raw counts 24, 40 and 56: on 12 V these give 1.92, 3.20 and 4.48 V.
-                    float v = (float)(16*i+8) * step;
+                    float v = (16*i+8) * step;
                     l.Add(new SettingsSelectorItem(i, String.Format("{0:F2} V", v)));
                 }
             }
@@ -445,7 +445,7 @@ namespace ralrovio
 
                 for (int i = 0; i <= 7; i++)
                 {
-                    float v = (float)(i * 2 + start) * step;
+                    float v = (i * 2 + start) * step;
                     l.Add(new SettingsSelectorItem(i, String.Format("{0:F2} V", v)));
                 }
             }
@@ -475,7 +475,7 @@ namespace ralrovio
                     {
                         // The values are negative offsets: raw -1, -3, -5 and -7 give -0.08 to
                         // -0.56 V on 12 V.
-                        float v = (float)-(i * 2 + 1) * step;
+                        float v = -(i * 2 + 1) * step;
                         l.Add(new SettingsSelectorItem(i, String.Format("{0:F2} V", v)));
                     }
                 }

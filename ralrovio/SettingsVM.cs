@@ -1112,22 +1112,22 @@ namespace ralrovio
 
             //BYTE SETUP 1
             //Low battery threshold
-            List<SelectorItem> items_LowBattTresh = SettingsFactory.GetBatteryThresholdLowBattList(system_type);
+            List<SelectorItem> items_LowBattThresh = SettingsFactory.GetBatteryThresholdLowBattList(system_type);
             // Setup1 holds the low battery threshold in bits 0–3. For example, Setup1 0xB5 gives
             // threshold 5, charge voltage (0xB5 >> 4) & 7 = 3, and the self-management bit 7 = 1.
             byte threshlb = (byte)(this.SPBLS_SettData.Setup1_SPBLS & 15);
-            var selItem_TreshLb = SettingsFactory.GetSelected(items_LowBattTresh, (short)threshlb);
-            var spbls_threshlb = new DropDownSettingVM(SettingsFactory.BATTERY1_THRESHOLDBATTERYVOLTAGE, SettingsFactory.ID_BATT1_THRESHOLDBATTVOLTAGE, items_LowBattTresh, selItem_TreshLb);
+            var selItem_ThreshLb = SettingsFactory.GetSelected(items_LowBattThresh, (short)threshlb);
+            var spbls_threshlb = new DropDownSettingVM(SettingsFactory.BATTERY1_THRESHOLDBATTERYVOLTAGE, SettingsFactory.ID_BATT1_THRESHOLDBATTVOLTAGE, items_LowBattThresh, selItem_ThreshLb);
             spbls_threshlb.OnValueChanged = new Command<SelectorItem>(OnBatt1ThresholdLowBatt_Changed);
             batt_group.Add(spbls_threshlb);
 
             //Dark threshold
-            List<SelectorItem> items_DarkTresh = SettingsFactory.GetBatteryThresholdDarkList(system_type);
+            List<SelectorItem> items_DarkThresh = SettingsFactory.GetBatteryThresholdDarkList(system_type);
             // The dark threshold sits in bits 4–5 of Setup2. For example, Setup2 0xA6 gives (0xA6
             // >> 4) & 3 = 2.
             byte darkth = (byte)((this.SPBLS_SettData.Setup2_SPBLS >> 4) & 3);
-            var selItem_TreshDark = SettingsFactory.GetSelected(items_DarkTresh, (short)darkth);
-            var spbls_threshdark = new DropDownSettingVM(SettingsFactory.BATTERY1_THREASHOLDDARK, SettingsFactory.ID_BATT1_THRESHOLDDARK, items_DarkTresh, selItem_TreshDark);
+            var selItem_ThreshDark = SettingsFactory.GetSelected(items_DarkThresh, (short)darkth);
+            var spbls_threshdark = new DropDownSettingVM(SettingsFactory.BATTERY1_THRESHOLDDARK, SettingsFactory.ID_BATT1_THRESHOLDDARK, items_DarkThresh, selItem_ThreshDark);
             spbls_threshdark.OnValueChanged = new Command<SelectorItem>(OnBatt1ThresholdDark_Changed);
             batt_group.Add(spbls_threshdark);
 
@@ -1173,11 +1173,11 @@ namespace ralrovio
                                                                         this.SPBLS_SettData.RidottaH_SPBLS, this.SPBLS_SettData.RidottaL_SPBLS,
                                                                         this.SPBLS_SettData.CurrentHour_SPBLS);
             foreach(LightHourVM hour in itemsHours) { hour.OnLightHourUpInsideCommand = new Command<LTest.MultiStateEventArgs>(OnLightHours_UpInside_SPBLS); }
-            // Bit 7 of Setup1 is the self-management flag that OnSelfManagementChanged_SBPLS
+            // Bit 7 of Setup1 is the self-management flag that OnSelfManagementChanged_SPBLS
             // writes.
             bool manEnabled = (((this.SPBLS_SettData.Setup1_SPBLS >> 7) & 1) == 1);
             LightHoursSettingVM lightHours = new LightHoursSettingVM(SettingsFactory.BATTERY1_LIGHTHOURS, SettingsFactory.ID_BATT1_LIGHTHOURS, itemsHours, manEnabled);
-            lightHours.OnSelfManagementChanged = new Command<LTest.SwitchEventArgs>(OnSelfManagementChanged_SBPLS);
+            lightHours.OnSelfManagementChanged = new Command<LTest.SwitchEventArgs>(OnSelfManagementChanged_SPBLS);
             batt_group.Add(lightHours);
 
             //groups add
@@ -1608,7 +1608,7 @@ namespace ralrovio
         }
 
         //SPBLS
-        private void OnSelfManagementChanged_SBPLS(LTest.SwitchEventArgs args)
+        private void OnSelfManagementChanged_SPBLS(LTest.SwitchEventArgs args)
         {
             if (args == null) { return; }
             if (this.SPBLS_SettData == null) { return; }
@@ -1625,14 +1625,14 @@ namespace ralrovio
         {
             ErrorCode err = ErrorCode.Unknown;
 
-            const int PAYLOAD_LENGHT = 17;
+            const int PAYLOAD_LENGTH = 17;
 
             // The array is freshly allocated, so every slot skipped below is sent as zero bytes.
-            charact_data = new byte[PAYLOAD_LENGHT];
+            charact_data = new byte[PAYLOAD_LENGTH];
             if (charact_data == null) { err = ErrorCode.NullObject; }
             else
             {
-                if (charact_data.Length != PAYLOAD_LENGHT) { err = ErrorCode.BLEInvalidDataLen; }
+                if (charact_data.Length != PAYLOAD_LENGTH) { err = ErrorCode.BLEInvalidDataLen; }
                 else
                 {
                     int cnt = 0;
@@ -1756,12 +1756,12 @@ namespace ralrovio
 
             // All four char payloads share this 17-byte length. A buffer of any other size is
             // rejected before anything is written.
-            const int PAYLOAD_LENGHT = 17;
+            const int PAYLOAD_LENGTH = 17;
 
             if (charact_data == null) { err = ErrorCode.NullObject; }
             else
             {
-                if (charact_data.Length != PAYLOAD_LENGHT) { err = ErrorCode.BLEInvalidDataLen; }
+                if (charact_data.Length != PAYLOAD_LENGTH) { err = ErrorCode.BLEInvalidDataLen; }
                 else
                 {
                     int cnt = 0;
@@ -1864,12 +1864,12 @@ namespace ralrovio
             // Any other device type returns Unknown and leaves the buffer untouched.
             if (AppState.State.GetConnectedDeviceType() != PELSALIADeviceType.SPB20) { return err; }
 
-            const int PAYLOAD_LENGHT = 17;
+            const int PAYLOAD_LENGTH = 17;
 
             if (charact_data == null) { err = ErrorCode.NullObject; }
             else
             {
-                if (charact_data.Length != PAYLOAD_LENGHT) { err = ErrorCode.BLEInvalidDataLen; }
+                if (charact_data.Length != PAYLOAD_LENGTH) { err = ErrorCode.BLEInvalidDataLen; }
                 else
                 {
                     int cnt = 0;
@@ -1922,12 +1922,12 @@ namespace ralrovio
         {
             ErrorCode err = ErrorCode.Unknown;
 
-            const int PAYLOAD_LENGHT = 17;
+            const int PAYLOAD_LENGTH = 17;
 
             if (charact_data == null) { err = ErrorCode.NullObject; }
             else
             {
-                if (charact_data.Length != PAYLOAD_LENGHT) { err = ErrorCode.BLEInvalidDataLen; }
+                if (charact_data.Length != PAYLOAD_LENGTH) { err = ErrorCode.BLEInvalidDataLen; }
                 else
                 {
                     int cnt = 0;

@@ -76,7 +76,7 @@ namespace ralrovio
 
         // BLE
         BLEPermissionNeeded = 0x70,
-        BLEBlueoothDisabled = 0x71,
+        BLEBluetoothDisabled = 0x71,
         BLELocationDisabled = 0x72,
 
         BLECharactNotFound = 0x80,

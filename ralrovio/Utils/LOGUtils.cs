@@ -65,24 +65,24 @@ namespace ralrovio.Utils
             // message goes to that same file.
             if(log_filename == null)
             {
-                string[] existinf_file = FileSystemUtils.GetFileListInDirectory(AppDef.ROOT_SPECIALFOLDER, AppDef.LOG_FOLDER_NAME);
+                string[] existing_file = FileSystemUtils.GetFileListInDirectory(AppDef.ROOT_SPECIALFOLDER, AppDef.LOG_FOLDER_NAME);
 
                 string[] old_deleted_file = null;
                 // Keeps the four newest files and deletes the rest; names start with a zero-padded
                 // timestamp, so a reverse ordinal sort puts the newest first.
-                if (existinf_file != null && existinf_file.Length > 4)
+                if (existing_file != null && existing_file.Length > 4)
                 {
-                    old_deleted_file = new string[existinf_file.Length - 4];
+                    old_deleted_file = new string[existing_file.Length - 4];
 
-                    Array.Sort(existinf_file);
-                    Array.Reverse(existinf_file);
+                    Array.Sort(existing_file);
+                    Array.Reverse(existing_file);
 
-                    for (int i = 4; i < existinf_file.Length; i++)
+                    for (int i = 4; i < existing_file.Length; i++)
                     {
-                        FileSystemUtils.DeleteFileInDirectory(AppDef.ROOT_SPECIALFOLDER, AppDef.LOG_FOLDER_NAME, existinf_file[i]);
+                        FileSystemUtils.DeleteFileInDirectory(AppDef.ROOT_SPECIALFOLDER, AppDef.LOG_FOLDER_NAME, existing_file[i]);
                         // Deleted names are kept so they can be recorded in the new file once it
                         // exists.
-                        old_deleted_file[i - 4] = existinf_file[i];
+                        old_deleted_file[i - 4] = existing_file[i];
                     }
                 }
 
@@ -180,17 +180,17 @@ namespace ralrovio.Utils
 
         private static void InitFile(string log_filename)
         {
-            string[] existinf_file = FileSystemUtils.GetFileListInDirectory(AppDef.ROOT_SPECIALFOLDER, AppDef.LOG_FOLDER_NAME);
+            string[] existing_file = FileSystemUtils.GetFileListInDirectory(AppDef.ROOT_SPECIALFOLDER, AppDef.LOG_FOLDER_NAME);
             // Sorted oldest first, so deleting the first Length-5 entries keeps the five newest.
-            if (existinf_file != null)
-                Array.Sort(existinf_file, StringComparer.InvariantCulture);
+            if (existing_file != null)
+                Array.Sort(existing_file, StringComparer.InvariantCulture);
 
-            if (existinf_file != null && existinf_file.Length >= 5)
+            if (existing_file != null && existing_file.Length >= 5)
             {
-                int delete_n = existinf_file.Length - 5;
+                int delete_n = existing_file.Length - 5;
                 for (int i = 0; i < delete_n; i++)
                 {
-                    FileSystemUtils.DeleteFileInDirectory(AppDef.ROOT_SPECIALFOLDER, AppDef.LOG_FOLDER_NAME, existinf_file[i]);
+                    FileSystemUtils.DeleteFileInDirectory(AppDef.ROOT_SPECIALFOLDER, AppDef.LOG_FOLDER_NAME, existing_file[i]);
                 }
             }
 

@@ -108,16 +108,16 @@ namespace ralrovio.Tests
                 ConnectTests.Connect(app, "12345");
                 var vm = app.State.realtimeVM;
                 var device = AppHost.Device("00:80:E1:26:00:03");
-                Assert.Equal(0, vm.OverTempWarnigVM.CurrState);
+                Assert.Equal(0, vm.OverTempWarningVM.CurrState);
 
                 var (d0, d1) = device.GetRecord(0);
                 d1[4] |= (1 << 3) | (1 << 5);       // Flag0: over temperature, low battery
                 device.SetRecord(0, d0, d1);
 
-                app.RunUntil(() => vm.OverTempWarnigVM.CurrState == 1, 5);
-                Assert.Equal(1, vm.LowBatteryWarnigVM.CurrState);
+                app.RunUntil(() => vm.OverTempWarningVM.CurrState == 1, 5);
+                Assert.Equal(1, vm.LowBatteryWarningVM.CurrState);
                 Assert.Equal(3, vm.EmoticonVM.CurrState);
-                Assert.Equal(0, vm.OverLoadWarnigVM.CurrState);
+                Assert.Equal(0, vm.OverLoadWarningVM.CurrState);
 
                 // Flag0 bit 2 alone: a 48 V system.
                 d1[3] = 0;
