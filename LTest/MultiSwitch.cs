@@ -250,7 +250,7 @@ namespace LTest
                             // The side comes from the whole segment width and full height, not the
                             // padded rect, so padding moves nothing and does not shrink squares.
                             // Example: width 100, height 60 and stroke 5 give a 55x55 square.
-                            var size = Math.Min(width,(float)info.Height);
+                            var size = Math.Min(width, info.Height);
                             var rect_stroked = new SKRect(rect.MidX - size / 2f + stroke/ 2f, rect.MidY - size / 2f + stroke / 2f, rect.MidX + size / 2f - stroke / 2f, rect.MidY + size / 2f - stroke / 2f);
                             canvas.DrawRect(rect_stroked, paint);
 
@@ -265,7 +265,7 @@ namespace LTest
                             paint.Color = color;
                             paint.Style = SKPaintStyle.Fill;
 
-                            var size = Math.Min(width, (float)info.Height);
+                            var size = Math.Min(width, info.Height);
                             var rect_stroked = new SKRect(rect.MidX - size / 2f + stroke / 2f, rect.MidY - size / 2f + stroke / 2f, rect.MidX + size / 2f - stroke / 2f, rect.MidY + size / 2f - stroke / 2f);
                             canvas.DrawRoundRect(rect_stroked, RectCornerRadius, RectCornerRadius, paint);
 
