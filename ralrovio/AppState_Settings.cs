@@ -1150,7 +1150,7 @@ namespace ralrovio
             SystemType system_type = ConnectedDevice.GetSystemType();
             PELSALIADeviceType dev_type = ConnectedDevice.DeviceType;
             float production_ref = 0;
-            if (dev_type == PELSALIADeviceType.WPower || dev_type == PELSALIADeviceType.WDualB_E)
+            if (dev_type == PELSALIADeviceType.WDualB || dev_type == PELSALIADeviceType.WDualB_E)
             {
                 if (system_type == SystemType.System12)
                 {

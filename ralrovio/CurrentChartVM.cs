@@ -88,7 +88,7 @@ namespace ralrovio {
             PELSALIADeviceType device_type = AppState.State.GetConnectedDeviceType();
             float icharge_coef = 0;
             float iload_coef = 0;
-            if(device_type == PELSALIADeviceType.WDualC) {
+            if(device_type == PELSALIADeviceType.WDualB) {
                 icharge_coef = 0.008f;
                 iload_coef = 0.004f;
 

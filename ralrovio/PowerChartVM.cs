@@ -110,7 +110,7 @@ namespace ralrovio {
             float max_y = float.MinValue;
 
             PELSALIADeviceType device_type = AppState.State.GetConnectedDeviceType();
-            if(device_type == PELSALIADeviceType.WDualC) {
+            if(device_type == PELSALIADeviceType.WDualB) {
                 pProdDatas.points = new Point[stat_data.Length];
                 pConsDatas.points = new Point[stat_data.Length];
                 pBat1Datas.points = new Point[stat_data.Length];

@@ -109,7 +109,7 @@ namespace ralrovio
             PELSALIADeviceType dev = AppState.State.GetConnectedDeviceType();
 
             float step = 0.0f;
-            if ((dev == PELSALIADeviceType.PELSALIA) || (dev == PELSALIADeviceType.WDualB_E))
+            if ((dev == PELSALIADeviceType.WDualB) || (dev == PELSALIADeviceType.WDualB_E))
             {
                 step = 0.02f;
 
@@ -170,7 +170,7 @@ namespace ralrovio
             PELSALIADeviceType dev = AppState.State.GetConnectedDeviceType();
 
             float step = 0.0f;
-            if ((dev == PELSALIADeviceType.PELSALIA) || (dev == PELSALIADeviceType.WDualB_E))
+            if ((dev == PELSALIADeviceType.WDualB) || (dev == PELSALIADeviceType.WDualB_E))
             {
                 step = 0.02f;
                 if (sys == SystemType.System12)
@@ -284,7 +284,7 @@ namespace ralrovio
 
             PELSALIADeviceType dev = AppState.State.GetConnectedDeviceType();
 
-            if ((dev == PELSALIADeviceType.PELSALIA) || (dev == PELSALIADeviceType.WDualB_E))
+            if ((dev == PELSALIADeviceType.WDualB) || (dev == PELSALIADeviceType.WDualB_E))
             {
                 // The value does not depend on system voltage: ids 0..3 give 2.00, 3.28, 4.56 and
                 // 5.84.

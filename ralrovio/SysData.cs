@@ -33,12 +33,7 @@ namespace ralrovio
         WDualB = 0x00,
         WDualB_E = 0x01,
         SPB20 = 0x02,
-        SPB_LS = 0x03,
-
-        // Earlier names of WDualB
-        WPower = WDualB,
-        WDualC = WDualB,
-        PELSALIA = WDualB
+        SPB_LS = 0x03
     }
 
     /// <summary>

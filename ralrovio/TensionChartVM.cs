@@ -102,7 +102,7 @@ namespace ralrovio {
 
             // Raw units are scaled per device. For example, VPan 500 gives 20 V here and 15 V on
             // SPB20.
-            if(device_type == PELSALIADeviceType.WDualC || device_type == PELSALIADeviceType.WDualB_E) {
+            if(device_type == PELSALIADeviceType.WDualB || device_type == PELSALIADeviceType.WDualB_E) {
                 vPanDatas.points  = new Point[stat_data.Length];
                 vBat1Datas.points = new Point[stat_data.Length];
                 vBat2Datas.points = new Point[stat_data.Length];
