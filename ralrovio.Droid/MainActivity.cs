@@ -53,7 +53,7 @@ namespace ralrovio.Droid
             // h is the longer side and w the shorter side in scaled-density units, whatever the
             // current orientation. Example: 2560x1600 pixels at density 2.0 gives h = 1280 and w =
             // 800.
-            float h = (float)Math.Max(realHeight / density, realWidth / density), w = (float)Math.Min(realHeight / density, realWidth / density);
+            float h = Math.Max(realHeight / density, realWidth / density), w = Math.Min(realHeight / density, realWidth / density);
 
             // Both checks skip the division when metrics report zero, so the ScaleW and ScaleH
             // values already held by DeviceSpecificDef stay as they are.
@@ -79,7 +79,7 @@ namespace ralrovio.Droid
         void InitPermissions()
         {
             // Both branches currently request the same Bluetooth and location permissions.
-            if ((int)global::Android.OS.Build.VERSION.SdkInt >= 29)
+            if (Build.VERSION.SdkInt >= BuildVersionCodes.Q)
             {
                 requiredPermissions = new string[] {
                     Manifest.Permission.Bluetooth,
